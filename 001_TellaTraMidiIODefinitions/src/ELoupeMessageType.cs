@@ -7,6 +7,11 @@ namespace TellaTra.MidiIO.Definitions
     public enum ELoupeMessageType
     {
         None = 0,
+        /// <summary>
+        /// Marks a message that must not be sent; 1 is no status nibble, since Status &amp; 0xF0
+        /// only gives multiples of 16.
+        /// </summary>
+        ENota = 0x01,
         ButtonUp = 0x80,
         ButtonDown = 0x90,
         PolyphonicAfterTouch = 0xA0,

@@ -21,6 +21,14 @@ namespace EvteFen
         CLIENT_SOCKET_SEND_PING
     }
 
+    /// <summary>
+    /// Button markers that are no console control; NONE is 0, which no ELoupeButtons code uses.
+    /// </summary>
+    public enum SPECIAL_BUTTONS
+    {
+        NONE = 0
+    }
+
     public enum LIGHTROOM_SOCKET_CONNECTION_STATUS
     {
         CONNECTED,

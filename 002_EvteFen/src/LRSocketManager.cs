@@ -206,7 +206,7 @@ namespace EvteFen {
         {
            var appMsg = new ZalbevanMessage(
                 TellaTra.MidiIO.Definitions.ELoupeMethods.None, 
-                TellaTra.MidiIO.Definitions.ELoupeButtons.None_b2, 
+                TellaTra.MidiIO.Definitions.ELoupeButtons.PingEvent, 
                 false);
 
             string msg = appMsg.ToJson();
@@ -266,8 +266,8 @@ namespace EvteFen {
                     FirmwareMessage.Instance.SendHue();
                     FirmwareMessage.Instance.ReleaseOutputDevice();
                     var msg_ = new ZalbevanMessage (
-                        TellaTra.MidiIO.Definitions.ELoupeMethods.SPEED_RESET,
-                        TellaTra.MidiIO.Definitions.ELoupeButtons.None_b254,
+                        TellaTra.MidiIO.Definitions.ELoupeMethods.Reset,
+                        TellaTra.MidiIO.Definitions.ELoupeButtons.Unknown,
                         false);
 
                     if (msg_.AllowSend())

@@ -135,7 +135,10 @@ namespace EvteFen
             MergePanorama,
             Print,
 
-            ExportWithPrevious
+            ExportWithPrevious,
+
+            nextMod,
+            prevMod
         }
 
         // string value to pass for each message value
@@ -181,6 +184,9 @@ namespace EvteFen
             {EApplicationMessages.Print,   "Print"},
 
             { EApplicationMessages.ExportWithPrevious, "ExportWithPrevious" },
+
+            { EApplicationMessages.nextMod,                 "nextMod"},
+            { EApplicationMessages.prevMod,                 "prevMod"},
 
             {EApplicationMessages.None,                     ""}
         };

@@ -331,10 +331,10 @@ namespace EvteFen
             switch (applicationMsg.getCommand())
             {
                 case LoupeApplicationMessage.EApplicationCommands.GetPresets:
-                        GetProperties(ELoupeButtons.CMD_GET_PRESETS);
+                        GetProperties(ELoupeButtons.AllPresets);
                         break;
                 case LoupeApplicationMessage.EApplicationCommands.GetExports:
-                        GetProperties(ELoupeButtons.CMD_GET_EXPORTS);
+                        GetProperties(ELoupeButtons.ExportPresets);
                         break;
                 case LoupeApplicationMessage.EApplicationCommands.UserID:
                     {
@@ -437,7 +437,7 @@ namespace EvteFen
             }
 
 
-            ZalbevanMessage msg = new ZalbevanMessage(ELoupeMethods.KEY_BOARD_SHORTCUT, ELoupeButtons.CMD_REN_UNKNOWN, false); //Special case for checking Zalbevan gui is running
+            ZalbevanMessage msg = new ZalbevanMessage(ELoupeMethods.Control, ELoupeButtons.Unknown, false); //Special case for checking Zalbevan gui is running
             if (msg.AllowSend())
             {
                 LRSocketManager.Instance.Send(msg.ToJson());
@@ -449,7 +449,7 @@ namespace EvteFen
 
         private void OnMidiEventHandle(MidiEvent ev)
         {
-            if (ev.MidiEventType == EMidiEventType.CHANNEL_MESSAGE)
+            if (ev.MidiEventType == EMidiEventType.Short)
             {
                 // The low nibble of a channel message status byte is the MIDI channel (0 to 15),
                 // which indexes this 16-entry table; a false entry drops every channel message on
@@ -548,12 +548,12 @@ namespace EvteFen
             }
 
 
-            if (tellaTraButton == ELoupeButtons.CMD_KNOB_FN)
+            if (tellaTraButton == ELoupeButtons.ButtonFn)
             {
                 // Fn state follows the last Fn event only: a down sets it and any other Fn message
                 // clears it. Every later button in this method reads this flag to pick its Fn
                 // mapping.
-                isFnKeyPressed = msgType == ELoupeMessageType.CMD_BUTTON_DOWN;
+                isFnKeyPressed = msgType == ELoupeMessageType.ButtonDown;
                 if (isFnKeyPressed)
                 {
                     fnPressedDownTime = ev.CreationTime;
@@ -581,14 +581,14 @@ namespace EvteFen
             }
 
 
-            if (msgType == ELoupeMessageType.CMD_BUTTON_DOWN)
+            if (msgType == ELoupeMessageType.ButtonDown)
             {
                 // This is a one-shot timer: it fires once after 2500 ms, and Timeout.Infinite
                 // disables any repeat.
                 LongPressTimer = new Timer(LongPressTimerElapsed, tellaTraButton, LONG_PRESS_TRESHOLD, Timeout.Infinite);
             }
             else
-              if (msgType == ELoupeMessageType.CMD_BUTTON_UP && LongPressButtonStillDown == tellaTraButton)
+              if (msgType == ELoupeMessageType.ButtonUp && LongPressButtonStillDown == tellaTraButton)
             {
                 LongPressButtonStillDown = (ELoupeButtons)SPECIAL_BUTTONS.NONE;
                 return;
@@ -600,13 +600,13 @@ namespace EvteFen
             {
                 // For scroll and slider controls, a non-release message that arrives while a
                 // control is held is dropped.
-                if (msgType != ELoupeMessageType.CMD_BUTTON_UP && actionType == ELoupeActionType.CTRL_PRESSED)
+                if (msgType != ELoupeMessageType.ButtonUp && actionType == ELoupeActionType.CTRL_PRESSED)
                 {
                     return; //Attempt at having the button spring back after using a control
                 }
 
 
-                if (tellaTraButton == ELoupeButtons.CMD_SET_BUTTON_C1) //Scroll Left/Right
+                if (tellaTraButton == ELoupeButtons.ButtonC1) //Scroll Left/Right
                 {
                     // Scroll Left/Right uses the method from the user's ButtonC1 or ButtonC1Fn
                     // registry entry. The final true argument makes the message skip duplicate
@@ -617,7 +617,7 @@ namespace EvteFen
                 }
                 else
                 {
-                    if (tellaTraButton == ELoupeButtons.CMD_SET_KNOB_FN1 || tellaTraButton == ELoupeButtons.CMD_SET_KNOB_FN2)
+                    if (tellaTraButton == ELoupeButtons.ButtonWhiteBalance || tellaTraButton == ELoupeButtons.ButtonTint)
                     {
                         // Fn held while pressing either Fn knob sends the auto white balance
                         // shortcut instead of the knob value.
@@ -629,11 +629,11 @@ namespace EvteFen
                     }
 
                     //If Fn is pressed to change between Sharpen/Noise Reduction, select the second one
-                    if (tellaTraButton == ELoupeButtons.CMD_SET_KNOB_C && isFnKeyPressed)
+                    if (tellaTraButton == ELoupeButtons.ButtonClarity && isFnKeyPressed)
                     {
                         // With Fn held, knob C is sent as the Fn1 knob so that the second
                         // adjustment of the pair is selected.
-                        tellaTraButton = ELoupeButtons.CMD_SET_KNOB_Fn1; //same as CMD_SET_KNOB_C1, but the direction of scroll is reversed
+                        tellaTraButton = ELoupeButtons.LuminanceSmoothing; //same as CMD_SET_KNOB_C1, but the direction of scroll is reversed
                     }
 
                     SendLightroomMessage(new ZalbevanMessage(tellaTraButton,
@@ -647,9 +647,9 @@ namespace EvteFen
             //Keypad buttons
             if (Enum.IsDefined(typeof(ELoupeControlButtons), (int)tellaTraButton))
             {
-                if (tellaTraButton == ELoupeButtons.CMD_BUTTON_C1 || tellaTraButton == ELoupeButtons.CMD_BUTTON_C2 || tellaTraButton == ELoupeButtons.CMD_BUTTON_C3)
+                if (tellaTraButton == ELoupeButtons.ButtonC1 || tellaTraButton == ELoupeButtons.ButtonC2 || tellaTraButton == ELoupeButtons.ButtonC3)
                 {
-                    if (msgType != ELoupeMessageType.CMD_BUTTON_UP)
+                    if (msgType != ELoupeMessageType.ButtonUp)
                     {
                         return; //Only send a command when the button is released
                     }
@@ -666,7 +666,7 @@ namespace EvteFen
 
                         // The keyboard shortcut method is delivered through the desktop app rather
                         // than the Lightroom socket.
-                        if (lightroomCommand == ELoupeButtons.CMD_SET_KEY_BOARD_SHORTCUT)
+                        if (lightroomCommand == ELoupeButtons.Script)
                         {
                             SendKeyboardShortcut(new LoupeApplicationMessage(LoupeApplicationMessage.EApplicationCommands.LightroomKeyboardShortcut, lightroomCommandValue));
                         }
@@ -677,14 +677,14 @@ namespace EvteFen
                             if (lightroomCommandValue != "")
                             {
                                 SendLightroomMessage(new ZalbevanMessage(
-                                                        ELoupeMethods.KEY_BOARD_SHORTCUT,
+                                                        ELoupeMethods.Control,
                                                         lightroomCommand, msgType,
                                                         lightroomCommandValue));
                             }
                             else
                             {
                                 SendLightroomMessage(new ZalbevanMessage(
-                                                        ELoupeMethods.KEY_BOARD_SHORTCUT,
+                                                        ELoupeMethods.Control,
                                                         lightroomCommand, msgType));
                             }
                         }
@@ -695,9 +695,9 @@ namespace EvteFen
                                                                          getCustomButtonC2C3ExportProperty(tellaTraButton.ToString(), "Value", isFnKeyPressed)));
                     }
                 }
-                else if (tellaTraButton == ELoupeButtons.CMD_BUTTON_DEVELOP)  //Develop button
+                else if (tellaTraButton == ELoupeButtons.ButtonDevelop)  //Develop button
                 {
-                    if (msgType != ELoupeMessageType.CMD_BUTTON_UP)
+                    if (msgType != ELoupeMessageType.ButtonUp)
                     {
                         return; //Only send a command when the button is released
                     }
@@ -706,27 +706,27 @@ namespace EvteFen
                     // Fn is held, on release.
                     SendKeyboardShortcut(new LoupeApplicationMessage(LoupeApplicationMessage.EApplicationCommands.LightroomKeyboardShortcut, isFnKeyPressed ? LoupeApplicationMessage.EApplicationMessages.prevMod : LoupeApplicationMessage.EApplicationMessages.nextMod));
                 }
-                else if (tellaTraButton == ELoupeButtons.CMD_BUTTON_6 && isFnKeyPressed) //Collections
+                else if (tellaTraButton == ELoupeButtons.ButtonArrowUp && isFnKeyPressed) //Collections
                 {
-                    if (msgType != ELoupeMessageType.CMD_BUTTON_UP)
+                    if (msgType != ELoupeMessageType.ButtonUp)
                     {
                         return; //Only send a command when the button is released
                     }
 
                     SendKeyboardShortcut(new LoupeApplicationMessage(LoupeApplicationMessage.EApplicationCommands.LightroomKeyboardShortcut, LoupeApplicationMessage.EApplicationMessages.filterAll));
                 }
-                else if (tellaTraButton == ELoupeButtons.CMD_BUTTON_7 && isFnKeyPressed) //Quick develop
+                else if (tellaTraButton == ELoupeButtons.ButtonArrowDown && isFnKeyPressed) //Quick develop
                 {
-                    if (msgType != ELoupeMessageType.CMD_BUTTON_UP)
+                    if (msgType != ELoupeMessageType.ButtonUp)
                     {
                         return; //Only send a command when the button is released
                     }
 
                     SendKeyboardShortcut(new LoupeApplicationMessage(LoupeApplicationMessage.EApplicationCommands.LightroomKeyboardShortcut, LoupeApplicationMessage.EApplicationMessages.filterNone));
                 }
-                else if (tellaTraButton == ELoupeButtons.CMD_SET_BUTTON_FN1 && isFnKeyPressed) //Radial filter button
+                else if (tellaTraButton == ELoupeButtons.ButtonBrush && isFnKeyPressed) //Radial filter button
                 {
-                    if (msgType != ELoupeMessageType.CMD_BUTTON_UP)
+                    if (msgType != ELoupeMessageType.ButtonUp)
                     {
                         return; //Only send a command when the button is released
                     }
@@ -735,62 +735,62 @@ namespace EvteFen
                 }
                 else
                 {
-                    if (tellaTraButton == ELoupeButtons.CMD_BUTTON_6) //Undo
+                    if (tellaTraButton == ELoupeButtons.ButtonArrowUp) //Undo
                     {
                         // Undo, Redo and the rotation buttons act on press rather than release,
                         // and only while allowArrowKeySending reports true.
-                        if (msgType != ELoupeMessageType.CMD_BUTTON_DOWN)
+                        if (msgType != ELoupeMessageType.ButtonDown)
                         {
                             return; //Only react to pressing down
                         }
                         if (allowArrowKeySending())
                         {
-                            SendLightroomMessage(new ZalbevanMessage(ELoupeMethods.KEY_BOARD_ARROW_CODE, tellaTraButton, false));
+                            SendLightroomMessage(new ZalbevanMessage(ELoupeMethods.Control, tellaTraButton, false));
                         }
                     }
-                    else if (tellaTraButton == ELoupeButtons.CMD_BUTTON_7) //Redo
+                    else if (tellaTraButton == ELoupeButtons.ButtonArrowDown) //Redo
                     {
-                        if (msgType != ELoupeMessageType.CMD_BUTTON_DOWN)
+                        if (msgType != ELoupeMessageType.ButtonDown)
                         {
                             return; //Only react to pressing down
                         }
                         if (allowArrowKeySending())
                         {
-                            SendLightroomMessage(new ZalbevanMessage(ELoupeMethods.KEY_BOARD_ARROW_CODE, tellaTraButton, false));
+                            SendLightroomMessage(new ZalbevanMessage(ELoupeMethods.Control, tellaTraButton, false));
                         }
                     }
-                    else if (tellaTraButton == ELoupeButtons.CMD_BUTTON_8 && !isFnKeyPressed) //Left rotation
+                    else if (tellaTraButton == ELoupeButtons.ButtonArrowLeft && !isFnKeyPressed) //Left rotation
                     {
-                        if (msgType != ELoupeMessageType.CMD_BUTTON_DOWN)
+                        if (msgType != ELoupeMessageType.ButtonDown)
                         {
                             return; //Only react to pressing down
                         }
                         if (allowArrowKeySending())
                         {
-                            SendLightroomMessage(new ZalbevanMessage(ELoupeMethods.KEY_BOARD_ARROW_CODE, tellaTraButton, false));
+                            SendLightroomMessage(new ZalbevanMessage(ELoupeMethods.Control, tellaTraButton, false));
                         }
                     }
-                    else if (tellaTraButton == ELoupeButtons.CMD_BUTTON_9 && !isFnKeyPressed) //Right rotation
+                    else if (tellaTraButton == ELoupeButtons.ButtonArrowRight && !isFnKeyPressed) //Right rotation
                     {
-                        if (msgType != ELoupeMessageType.CMD_BUTTON_DOWN)
+                        if (msgType != ELoupeMessageType.ButtonDown)
                         {
                             return; //Only react to pressing down
                         }
                         if (allowArrowKeySending())
                         {
-                            SendLightroomMessage(new ZalbevanMessage(ELoupeMethods.KEY_BOARD_ARROW_CODE, tellaTraButton, false));
+                            SendLightroomMessage(new ZalbevanMessage(ELoupeMethods.Control, tellaTraButton, false));
                         }
                     }
                     else
                     {
                         // All remaining keypad buttons send their own shortcut on release,
                         // together with the Fn state.
-                        if (msgType != ELoupeMessageType.CMD_BUTTON_UP)
+                        if (msgType != ELoupeMessageType.ButtonUp)
                         {
                             return; //Normally just send a '1' when the button is released
                         }
 
-                        SendLightroomMessage(new ZalbevanMessage(ELoupeMethods.KEY_BOARD_SHORTCUT,
+                        SendLightroomMessage(new ZalbevanMessage(ELoupeMethods.Control,
                                                                   tellaTraButton, msgType, isFnKeyPressed));
                     }
                 }
@@ -801,7 +801,7 @@ namespace EvteFen
             //Preset buttons
             if (Enum.IsDefined(typeof(ELoupePresetButtons), (int)tellaTraButton))
             {
-                if (msgType != ELoupeMessageType.CMD_BUTTON_UP)
+                if (msgType != ELoupeMessageType.ButtonUp)
                 {
                     return; //Only send a command when the button is released
                 }
@@ -822,7 +822,7 @@ namespace EvteFen
 
                 uuid = iPresetValue + uuid;
 
-                SendLightroomMessage(new ZalbevanMessage(ELoupeMethods.TONE_CURVE,
+                SendLightroomMessage(new ZalbevanMessage(ELoupeMethods.Preset,
                                                           tellaTraButton, msgType, uuid));
 
                 return;
@@ -857,7 +857,7 @@ namespace EvteFen
             else
             {
                 //still-open-check
-                ZalbevanMessage lightRoomMessage = new ZalbevanMessage(ELoupeMethods.KEY_BOARD_SHORTCUT, ELoupeButtons.CMD_REN_UNKNOWN, false); //Special case for checking Zalbevan gui is running
+                ZalbevanMessage lightRoomMessage = new ZalbevanMessage(ELoupeMethods.Control, ELoupeButtons.Unknown, false); //Special case for checking Zalbevan gui is running
                 if (lightRoomMessage.AllowSend())
                 {
                     LRSocketManager.Instance.Send(lightRoomMessage.ToJson());
@@ -885,7 +885,7 @@ namespace EvteFen
         {
 
             LoupeServiceEventSource.Log.InGetPropertiesService();
-            var getPresetsMessage = new ZalbevanMessage(ELoupeMethods.GET, propertyName, false);
+            var getPresetsMessage = new ZalbevanMessage(ELoupeMethods.Get, propertyName, false);
             if (getPresetsMessage.AllowSend())
             {
                 LRSocketManager.Instance.Send(getPresetsMessage.ToJson());

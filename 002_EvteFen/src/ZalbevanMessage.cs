@@ -41,108 +41,108 @@ namespace EvteFen
         /// </summary>
         public static readonly Dictionary<ELoupeButtons, string> lightroomControlTypes = new Dictionary<ELoupeButtons, string>
         {
-            { ELoupeButtons.EHueRed, "HueAdjustmentRed" },
-            { ELoupeButtons.EHueOrange, "HueAdjustmentOrange" },
-            { ELoupeButtons.EHueYellow, "HueAdjustmentYellow" },
-            { ELoupeButtons.EHueGreen, "HueAdjustmentGreen" },
-            { ELoupeButtons.EHueAqua, "HueAdjustmentAqua" },
-            { ELoupeButtons.EHueBlue, "HueAdjustmentBlue" },
-            { ELoupeButtons.EHuePurple, "HueAdjustmentPurple" },
-            { ELoupeButtons.EHueMagenta, "HueAdjustmentMagenta" },
-            { ELoupeButtons.ESaturationRed, "SaturationAdjustmentRed" },
-            { ELoupeButtons.ESaturationOrange, "SaturationAdjustmentOrange" },
-            { ELoupeButtons.ESaturationYellow, "SaturationAdjustmentYellow" },
-            { ELoupeButtons.ESaturationGreen, "SaturationAdjustmentGreen" },
-            { ELoupeButtons.ESaturationAqua, "SaturationAdjustmentAqua" },
-            { ELoupeButtons.ESaturationBlue, "SaturationAdjustmentBlue" },
-            { ELoupeButtons.ESaturationPurple, "SaturationAdjustmentPurple" },
-            { ELoupeButtons.ESaturationMagenta, "SaturationAdjustmentMagenta" },
-            { ELoupeButtons.ELuminanceRed, "LuminanceAdjustmentRed" },
-            { ELoupeButtons.ELuminanceOrange, "LuminanceAdjustmentOrange" },
-            { ELoupeButtons.ELuminanceYellow, "LuminanceAdjustmentYellow" },
-            { ELoupeButtons.ELuminanceGreen, "LuminanceAdjustmentGreen" },
-            { ELoupeButtons.ELuminanceAqua, "LuminanceAdjustmentAqua" },
-            { ELoupeButtons.ELuminanceBlue, "LuminanceAdjustmentBlue" },
-            { ELoupeButtons.ELuminancePurple, "LuminanceAdjustmentPurple" },
-            { ELoupeButtons.ELuminanceMagenta, "LuminanceAdjustmentMagenta" },
-            { ELoupeButtons.EGrayMixerRed, "GrayMixerRed" },
-            { ELoupeButtons.EGrayMixerOrange, "GrayMixerOrange" },
-            { ELoupeButtons.EGrayMixerYellow, "GrayMixerYellow" },
-            { ELoupeButtons.EGrayMixerGreen, "GrayMixerGreen" },
-            { ELoupeButtons.EGrayMixerAqua, "GrayMixerAqua" },
-            { ELoupeButtons.EGrayMixerBlue, "GrayMixerBlue" },
-            { ELoupeButtons.EGrayMixerPurple, "GrayMixerPurple" },
-            { ELoupeButtons.EGrayMixerMagenta, "GrayMixerMagenta" },
-            { ELoupeButtons.EExposure,        "Exposure" },
-            { ELoupeButtons.EBlacks,          "Blacks" },
-            { ELoupeButtons.EWhites,          "Whites" },
-            { ELoupeButtons.ESaturation,      "Saturation"},
-            { ELoupeButtons.EVibrance,        "Vibrance"},
-            { ELoupeButtons.ETemperature,     "Temperature"},
-            { ELoupeButtons.ETint,            "Tint" },
-            { ELoupeButtons.EHighlights,      "Highlights"},
-            { ELoupeButtons.EShadows,         "Shadows"},
-            { ELoupeButtons.EClarity,         "Clarity"},
-            { ELoupeButtons.EContrast,        "Contrast"},
-            { ELoupeButtons.EMixer6,          ""},
-            { ELoupeButtons.ECustom1,         ""},
-            { ELoupeButtons.ECustom2,         ""},
-            { ELoupeButtons.ECropAngle,       "straightenAngle"},
-            { ELoupeButtons.ERating0,         "Rating"},
-            { ELoupeButtons.ERating1,         "Rating"},
-            { ELoupeButtons.ERating2,         "Rating"},
-            { ELoupeButtons.ERating3,         "Rating"},
-            { ELoupeButtons.ERating4,         "Rating"},
-            { ELoupeButtons.ERating5,         "Rating"},
+            { ELoupeButtons.ButtonColorHue1, "HueAdjustmentRed" },
+            { ELoupeButtons.ButtonColorHue2, "HueAdjustmentOrange" },
+            { ELoupeButtons.ButtonColorHue3, "HueAdjustmentYellow" },
+            { ELoupeButtons.ButtonColorHue4, "HueAdjustmentGreen" },
+            { ELoupeButtons.ButtonColorHue5, "HueAdjustmentAqua" },
+            { ELoupeButtons.ButtonColorHue6, "HueAdjustmentBlue" },
+            { ELoupeButtons.ButtonColorHue7, "HueAdjustmentPurple" },
+            { ELoupeButtons.ButtonColorHue8, "HueAdjustmentMagenta" },
+            { ELoupeButtons.ButtonColorSat1, "SaturationAdjustmentRed" },
+            { ELoupeButtons.ButtonColorSat2, "SaturationAdjustmentOrange" },
+            { ELoupeButtons.ButtonColorSat3, "SaturationAdjustmentYellow" },
+            { ELoupeButtons.ButtonColorSat4, "SaturationAdjustmentGreen" },
+            { ELoupeButtons.ButtonColorSat5, "SaturationAdjustmentAqua" },
+            { ELoupeButtons.ButtonColorSat6, "SaturationAdjustmentBlue" },
+            { ELoupeButtons.ButtonColorSat7, "SaturationAdjustmentPurple" },
+            { ELoupeButtons.ButtonColorSat8, "SaturationAdjustmentMagenta" },
+            { ELoupeButtons.ButtonColorLum1, "LuminanceAdjustmentRed" },
+            { ELoupeButtons.ButtonColorLum2, "LuminanceAdjustmentOrange" },
+            { ELoupeButtons.ButtonColorLum3, "LuminanceAdjustmentYellow" },
+            { ELoupeButtons.ButtonColorLum4, "LuminanceAdjustmentGreen" },
+            { ELoupeButtons.ButtonColorLum5, "LuminanceAdjustmentAqua" },
+            { ELoupeButtons.ButtonColorLum6, "LuminanceAdjustmentBlue" },
+            { ELoupeButtons.ButtonColorLum7, "LuminanceAdjustmentPurple" },
+            { ELoupeButtons.ButtonColorLum8, "LuminanceAdjustmentMagenta" },
+            { ELoupeButtons.ButtonColorBw1, "GrayMixerRed" },
+            { ELoupeButtons.ButtonColorBw2, "GrayMixerOrange" },
+            { ELoupeButtons.ButtonColorBw3, "GrayMixerYellow" },
+            { ELoupeButtons.ButtonColorBw4, "GrayMixerGreen" },
+            { ELoupeButtons.ButtonColorBw5, "GrayMixerAqua" },
+            { ELoupeButtons.ButtonColorBw6, "GrayMixerBlue" },
+            { ELoupeButtons.ButtonColorBw7, "GrayMixerPurple" },
+            { ELoupeButtons.ButtonColorBw8, "GrayMixerMagenta" },
+            { ELoupeButtons.ButtonExposure,        "Exposure" },
+            { ELoupeButtons.ButtonBlacks,          "Blacks" },
+            { ELoupeButtons.ButtonWhites,          "Whites" },
+            { ELoupeButtons.ButtonSaturation,      "Saturation"},
+            { ELoupeButtons.ButtonVibrance,        "Vibrance"},
+            { ELoupeButtons.ButtonWhiteBalance,     "Temperature"},
+            { ELoupeButtons.ButtonTint,            "Tint" },
+            { ELoupeButtons.ButtonHighLights,      "Highlights"},
+            { ELoupeButtons.ButtonShadows,         "Shadows"},
+            { ELoupeButtons.ButtonClarity,         "Clarity"},
+            { ELoupeButtons.ButtonContrast,        "Contrast"},
+            { ELoupeButtons.ButtonC1,          ""},
+            { ELoupeButtons.ButtonC2,         ""},
+            { ELoupeButtons.ButtonC3,         ""},
+            { ELoupeButtons.ButtonRotateCrop,       "straightenAngle"},
+            { ELoupeButtons.ButtonStarColorSelect,         "Rating"},
+            { ELoupeButtons.ButtonStarColor1,         "Rating"},
+            { ELoupeButtons.ButtonStarColor2,         "Rating"},
+            { ELoupeButtons.ButtonStarColor3,         "Rating"},
+            { ELoupeButtons.ButtonStarColor4,         "Rating"},
+            { ELoupeButtons.ButtonStarColor5,         "Rating"},
 
-            { ELoupeButtons.EArrowUp,         "ArrowUp"},
-            { ELoupeButtons.EArrowDown,       "ArrowDown"},
-            { ELoupeButtons.EArrowLeft,       "ArrowLeft"},
-            { ELoupeButtons.EArrowRight,      "ArrowRight"},
-            { ELoupeButtons.EPre0 ,           "Preset" },
-            { ELoupeButtons.EPre1 ,           "Preset" },
-            { ELoupeButtons.EPre2 ,          "Preset" },
-            { ELoupeButtons.EPre3 ,           "Preset" },
-            { ELoupeButtons.EPre4 ,          "Preset" },
-            { ELoupeButtons.EPre5 ,          "Preset" },
-            { ELoupeButtons.EPre6 ,          "Preset" },
-            { ELoupeButtons.EPre7 ,          "Preset" },
-            { ELoupeButtons.EExport ,         "Export" },
-            { ELoupeButtons.EZoomIn ,         "Zoom" },
-            { ELoupeButtons.EZoomOut ,        "Zoom" },
-            { ELoupeButtons.EPickeye ,        "Pick" },
-            { ELoupeButtons.ECopy ,           "Copy" },
-            { ELoupeButtons.EPaste ,          "Paste" },
-            { ELoupeButtons.EBrush ,          "Brush" },
-            { ELoupeButtons.EUndo ,          "Undo" },
-            { ELoupeButtons.ERedo ,          "Redo" },
-            { ELoupeButtons.EFullScreen ,     "FullScreen" },
-            { ELoupeButtons.Ehue ,            "Hue"},
-            { ELoupeButtons.ESaturation2,     "Saturation"},
-            { ELoupeButtons.ELuminance,       "Luminance"},
-            { ELoupeButtons.EGray ,           "Gray"},
-            { ELoupeButtons.EBefore,          "Before"},
+            { ELoupeButtons.ButtonArrowUp,         "ArrowUp"},
+            { ELoupeButtons.ButtonArrowDown,       "ArrowDown"},
+            { ELoupeButtons.ButtonArrowLeft,       "ArrowLeft"},
+            { ELoupeButtons.ButtonArrowRight,      "ArrowRight"},
+            { ELoupeButtons.ButtonPreset1 ,           "Preset" },
+            { ELoupeButtons.ButtonPreset2 ,           "Preset" },
+            { ELoupeButtons.ButtonPreset3 ,          "Preset" },
+            { ELoupeButtons.ButtonPreset4 ,           "Preset" },
+            { ELoupeButtons.ButtonPreset5 ,          "Preset" },
+            { ELoupeButtons.ButtonPreset6 ,          "Preset" },
+            { ELoupeButtons.ButtonPreset7 ,          "Preset" },
+            { ELoupeButtons.ButtonPreset8 ,          "Preset" },
+            { ELoupeButtons.ButtonDevelop ,         "Export" },
+            { ELoupeButtons.ButtonZoomLeft ,         "Zoom" },
+            { ELoupeButtons.ButtonZoomRight ,        "Zoom" },
+            { ELoupeButtons.ButtonPick ,        "Pick" },
+            { ELoupeButtons.ButtonCopy ,           "Copy" },
+            { ELoupeButtons.ButtonPaste ,          "Paste" },
+            { ELoupeButtons.ButtonBrush ,          "Brush" },
+            { ELoupeButtons.ButtonUndo ,          "Undo" },
+            { ELoupeButtons.ButtonRedo ,          "Redo" },
+            { ELoupeButtons.ButtonFullScreen ,     "FullScreen" },
+            { ELoupeButtons.ButtonChooseHue ,            "Hue"},
+            { ELoupeButtons.ButtonChooseSat,     "Saturation"},
+            { ELoupeButtons.ButtonChooseLum,       "Luminance"},
+            { ELoupeButtons.ButtonChooseClrBw ,           "Gray"},
+            { ELoupeButtons.ButtonBeforeAfter,          "Before"},
             
-            {ELoupeButtons.EReset,              "AllPresets"  },
+            {ELoupeButtons.AllPresets,              "AllPresets"  },
             
-            {ELoupeButtons.EPingID,         "PingEvent" },
+            {ELoupeButtons.PingEvent,         "PingEvent" },
 
-            {ELoupeButtons.EScript,           "Script" },
+            {ELoupeButtons.Script,           "Script" },
 
-            {ELoupeButtons.EPostCropVignetteAmount, "PostCropVignetteAmount" },
-            {ELoupeButtons.ESharpness,              "Sharpness" },
-            {ELoupeButtons.ELuminanceSmoothing,     "LuminanceSmoothing"},
-            {ELoupeButtons.EDehaze,                 "Dehaze"},
-            {ELoupeButtons.EMode,                   "Mode"},
-            {ELoupeButtons.EPerspectiveVertical,    "PerspectiveVertical"},
-            {ELoupeButtons.EPerspectiveHorizontal,  "PerspectiveHorizontal"},
-            {ELoupeButtons.EDisabled,               "Disabled"},
-            {ELoupeButtons.EQuick,                  "Quick"},
-            {ELoupeButtons.EExportPresets,          "ExportPresets"},
-            {ELoupeButtons.EEnableProfile,          "EnableProfile"},
-            {ELoupeButtons.EUprightAuto,            "UprightAuto"},
+            {ELoupeButtons.PostCropVignetteAmount, "PostCropVignetteAmount" },
+            {ELoupeButtons.Sharpness,              "Sharpness" },
+            {ELoupeButtons.LuminanceSmoothing,     "LuminanceSmoothing"},
+            {ELoupeButtons.Dehaze,                 "Dehaze"},
+            {ELoupeButtons.Mode,                   "Mode"},
+            {ELoupeButtons.PerspectiveVertical,    "PerspectiveVertical"},
+            {ELoupeButtons.PerspectiveHorizontal,  "PerspectiveHorizontal"},
+            {ELoupeButtons.FeatureDisabled,               "Disabled"},
+            {ELoupeButtons.Quick,                  "Quick"},
+            {ELoupeButtons.ExportPresets,          "ExportPresets"},
+            {ELoupeButtons.EnableProfile,          "EnableProfile"},
+            {ELoupeButtons.UpRightAuto,            "UprightAuto"},
 
-            { ELoupeButtons.EUnknown, "Unknown" },
+            { ELoupeButtons.Unknown, "Unknown" },
         };
 
 
@@ -340,9 +340,9 @@ namespace EvteFen
                     // With dial acceleration on, these three controls also drop every other event.
                     // This shares the same ignoreDialMessage toggle as the check above, so both
                     // can flip it for one message and cancel out.
-                    if (property == ELoupeButtons.EFlex9 ||
-                         property == ELoupeButtons.EFlex8 ||
-                         property == ELoupeButtons.EMixer7)
+                    if (property == ELoupeButtons.ButtonTint ||
+                         property == ELoupeButtons.ButtonWhiteBalance ||
+                         property == ELoupeButtons.ButtonRotateCrop)
                     {
                         ignoreDialMessage = !ignoreDialMessage;
 
@@ -380,18 +380,18 @@ namespace EvteFen
             {
                 case ELoupeActionType.EButtonDown:
                     if (iUseAcceleration)
-                        val = ELoupeMethods.EIncrementAccelerated;
+                        val = ELoupeMethods.StepUp;
                     else
-                        val = ELoupeMethods.EIncrementLarge;
+                        val = ELoupeMethods.Increase;
                     break;
                 case ELoupeActionType.EButtonUp:
                     if (iUseAcceleration)
-                        val = ELoupeMethods.EDecrementAccelerated;
+                        val = ELoupeMethods.StepDown;
                     else
-                        val = ELoupeMethods.EDecrementLarge;
+                        val = ELoupeMethods.Decrease;
                     break;
                 case ELoupeActionType.ECropAngle:
-                    val = ELoupeMethods.ECropTransform;
+                    val = ELoupeMethods.CheckCropMode;
                     break;
                 default:
                     break;
@@ -411,22 +411,22 @@ namespace EvteFen
 
                 switch (property)
                 {
-                    case ELoupeButtons.ERating0:
+                    case ELoupeButtons.ButtonStarColorSelect:
                         ratingStar = 0;
                         break;
-                    case ELoupeButtons.ERating1:
+                    case ELoupeButtons.ButtonStarColor1:
                         ratingStar = 1;
                         break;
-                    case ELoupeButtons.ERating2:
+                    case ELoupeButtons.ButtonStarColor2:
                         ratingStar = 2;
                         break;
-                    case ELoupeButtons.ERating3:
+                    case ELoupeButtons.ButtonStarColor3:
                         ratingStar = 3;
                         break;
-                    case ELoupeButtons.ERating4:
+                    case ELoupeButtons.ButtonStarColor4:
                         ratingStar = 4;
                         break;
-                    case ELoupeButtons.ERating5:
+                    case ELoupeButtons.ButtonStarColor5:
                         ratingStar = 5;
                         break;
                 }
@@ -452,7 +452,7 @@ namespace EvteFen
 
                     // The crop angle skips the ring buffer. It sends 16 steps per event, or 1
                     // while the function key is held for fine adjustment.
-                    if (property == ELoupeButtons.ECropAngle)
+                    if (property == ELoupeButtons.ButtonRotateCrop)
                     {
                         if (fnKeyPressed)
                             iMultiplierDials = 1;
@@ -634,11 +634,11 @@ namespace EvteFen
 
 
                 // Fixed-step methods always send DEFAULT_STEP, which is 5.
-                if (method == ELoupeMethods.EDecrementLarge || method == ELoupeMethods.EIncrementLarge)
+                if (method == ELoupeMethods.Decrease || method == ELoupeMethods.Increase)
                 {
                     msg += "\"value\":\"" + DEFAULT_STEP + "\",";
                 }
-                else if (method == ELoupeMethods.EDecrementAccelerated || method == ELoupeMethods.EIncrementAccelerated)
+                else if (method == ELoupeMethods.StepDown || method == ELoupeMethods.StepUp)
                 {
                     // Wheel controls and dials keep separate ring buffers and timeouts, chosen by
                     // whether the property value is also a defined ELoupeWheelButtons value.
@@ -651,7 +651,7 @@ namespace EvteFen
                         msg += "\"value\":\"" + CalculateValueDials + "\",";
                     }
                 }
-                else if (method == ELoupeMethods.ECropStraightenLoop)
+                else if (method == ELoupeMethods.Preset)
                 {
                     // This keeps everything up to and including the first comma, which is just the
                     // "method" pair. The property pair is dropped and the uuid is sent as the
@@ -665,12 +665,12 @@ namespace EvteFen
 
                     // Fn plus ArrowUp on the preset method replaces the whole message with a fixed
                     // selection command. It returns early with its own trailing newline.
-                    if (method == ELoupeMethods.EPreset && fnKeyPressed == true && property == ELoupeButtons.EArrowUp)
+                    if (method == ELoupeMethods.Control && fnKeyPressed == true && property == ELoupeButtons.ButtonArrowUp)
                     {
                         msg = "{\"method\":\"Control\",\"property\":\"Selection\",\"value\":\"Any\"}" + "\n";
                         return msg;
                     }
-                    else if (method == ELoupeMethods.EPreset && lightroomControlTypes[property] == "Rating")
+                    else if (method == ELoupeMethods.Control && lightroomControlTypes[property] == "Rating")
                     {
                         // With Fn held, the rating becomes a selection filter. The first-comma cut
                         // keeps only "method" and replaces the property with "Selection".
@@ -688,7 +688,7 @@ namespace EvteFen
                             msg += "\"value\":\"" + GetRatingValue + "\",";
                         }
                     }
-                    else if (method == ELoupeMethods.EPreset && lightroomControlTypes[property] == "Pick")
+                    else if (method == ELoupeMethods.Control && lightroomControlTypes[property] == "Pick")
                     {
                         // Fn selects pick mode 1, otherwise 0. The field is set afresh on every
                         // call, so no earlier state leaks in.
@@ -702,7 +702,7 @@ namespace EvteFen
                         }
                         msg += "\"value\":\"" + pickMode.ToString() + "\",";
                     }
-                    else if (method == ELoupeMethods.EPreset && lightroomControlTypes[property] == "Before")
+                    else if (method == ELoupeMethods.Control && lightroomControlTypes[property] == "Before")
                     {
                         if (fnKeyPressed == true)
                         {
@@ -714,12 +714,12 @@ namespace EvteFen
                         }
                         msg += "\"value\":\"" + beforeAfterMode.ToString() + "\",";
                     }
-                    else if (method == ELoupeMethods.EPreset && lightroomControlTypes[property] == "Export")
+                    else if (method == ELoupeMethods.Control && lightroomControlTypes[property] == "Export")
                     {
                         string exportMode = this.uuid;
                         msg += "\"value\":\"" + exportMode + "\",";
                     }
-                    else if (method == ELoupeMethods.EPreset && lightroomControlTypes[property] == "Gray")
+                    else if (method == ELoupeMethods.Control && lightroomControlTypes[property] == "Gray")
                     {
                         // Only the "method" pair is kept, and the property is replaced by the
                         // computed insert. No value is sent.
@@ -739,11 +739,11 @@ namespace EvteFen
                         }
                         msg += "\"property\":\"" +  insert + "\",";
                     }
-                    else if (method == ELoupeMethods.EPreset && choices.Contains(lightroomControlTypes[property])) {
+                    else if (method == ELoupeMethods.Control && choices.Contains(lightroomControlTypes[property])) {
                         prev = now;
                         now = lightroomControlTypes[property];
                     }
-                    else if (method == ELoupeMethods.EPreset && (lightroomControlTypes[property] == "Paste" || lightroomControlTypes[property] == "Undo"))
+                    else if (method == ELoupeMethods.Control && (lightroomControlTypes[property] == "Paste" || lightroomControlTypes[property] == "Undo"))
                     {
                         string exportMode = "";
 
@@ -757,7 +757,7 @@ namespace EvteFen
                         msg += "\"value\":\"" + exportMode + "\",";
 
                     }
-                    else if(method == ELoupeMethods.EPreset && (lightroomControlTypes[property] == "Copy"))
+                    else if(method == ELoupeMethods.Control && (lightroomControlTypes[property] == "Copy"))
                     {
                         string exportMode = "";
 
@@ -768,13 +768,13 @@ namespace EvteFen
                         }
                         msg += "\"value\":\"" + exportMode + "\",";
                     }
-                    else if (method == ELoupeMethods.ECropTransform && lightroomControlTypes[property] == "straightenAngle" && fnKeyPressed == true)
+                    else if (method == ELoupeMethods.CheckCropMode && lightroomControlTypes[property] == "straightenAngle" && fnKeyPressed == true)
                     {
                         string exportMode = "ResetCrop";
                         
                         msg += "\"value\":\"" + exportMode + "\",";
                     }
-                    else if (method == ELoupeMethods.EPreset && (lightroomControlTypes[property] == "ArrowLeft" || lightroomControlTypes[property] == "ArrowRight"))
+                    else if (method == ELoupeMethods.Control && (lightroomControlTypes[property] == "ArrowLeft" || lightroomControlTypes[property] == "ArrowRight"))
                     {
                         string exportMode = "Select";
 
