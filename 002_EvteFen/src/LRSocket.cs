@@ -375,6 +375,11 @@ namespace EvteFen
 
                 updateSocketStatus(false);
 
+                // A socket whose connect failed is not connected again; the next try gets a new one.
+                Socket failed = (Socket)ar.AsyncState;
+                failed.Close();
+                if (iSocket == failed) iSocket = null;
+
                 // Only ConnectionRefused is reported; other socket errors just leave the socket
                 // marked disconnected.
                 if (SE.SocketErrorCode == SocketError.ConnectionRefused)

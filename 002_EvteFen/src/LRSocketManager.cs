@@ -226,11 +226,13 @@ namespace EvteFen {
 
             switch (msg)
             {
+                // A refused loopback connect takes Windows about a second and fails at once
+                // elsewhere, so the next port is tried a second later, not in a busy loop.
                 case SOCKET_STATUS_MESSAGE.CLIENT_SOCKET_CONNECTION_FAILED:
-                    ReconnectSocket(LRSocket.SOCKET_TYPE.CLIENT);
+                    Task.Delay(1000).ContinueWith(t => { ReconnectSocket(LRSocket.SOCKET_TYPE.CLIENT); });
                     break;
                 case SOCKET_STATUS_MESSAGE.SERVER_SOCKET_CONNECTION_FAILED:
-                    ReconnectSocket(LRSocket.SOCKET_TYPE.SERVER);
+                    Task.Delay(1000).ContinueWith(t => { ReconnectSocket(LRSocket.SOCKET_TYPE.SERVER); });
                     break;
                 // A socket closed because the editor shut down is released first; the released
                 // message that follows decides what happens next.
