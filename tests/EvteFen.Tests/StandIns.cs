@@ -200,7 +200,8 @@ namespace EvteFen.Tests
 
         public Peer StartService()
         {
-            Service = Start("mono-service", "--no-daemon EvteFen.exe", new Dictionary<string, string>
+            // A lock file of its own, since a killed service leaves its lock behind.
+            Service = Start("mono-service", "--no-daemon -l:" + Path.Combine(State, "EvteFen.lock") + " EvteFen.exe", new Dictionary<string, string>
             {
                 { "STANDIN_DIR", State },
                 { "MONO_REGISTRY_PATH", Registry },
