@@ -85,6 +85,24 @@ namespace EvteFen.Tests
         }
 
         [Fact]
+        public void WithOnlyScrollAccelerationOnEveryOtherToneDialEventIsDropped()
+        {
+            using (Rig rig = new Rig(dialSettings: "RingBufferSizeDials=10 EventTimeoutDials=100 UseHardwareAccelerationDials=0 RingBufferSizeScrolls=10 EventTimeoutScrolls=100 UseHardwareAccelerationScrolls=1"))
+            {
+                rig.StartLinked(out Peer plugin, out Peer app);
+                int p = plugin.Mark;
+
+                Assert.True(rig.Press("B0 21 01", "B0 21 01", "B0 21 01", "B0 21 01"));
+                Assert.True(rig.Press("B0 01 01", "B0 01 01"));
+                plugin.WaitFor("HueAdjustmentRed", plugin.WaitFor("HueAdjustmentRed", p));
+
+                var lines = plugin.Since(p);
+                Assert.Equal(2, lines.Count(l => l.Contains("Exposure")));
+                Assert.Equal(2, lines.Count(l => l.Contains("HueAdjustmentRed")));
+            }
+        }
+
+        [Fact]
         public void TheCropDialTurnsSixteenStepsOrOneWithFnAndItsCropStepsCheckTheCropMode()
         {
             using (Rig rig = new Rig(dialSettings: "RingBufferSizeDials=10 EventTimeoutDials=100 UseHardwareAccelerationDials=0 RingBufferSizeScrolls=10 EventTimeoutScrolls=100 UseHardwareAccelerationScrolls=0"))
