@@ -2,7 +2,8 @@
 // pipe: it connects, calls RegisterForServiceMessages, sends each line of its standard input as
 // ApplicationToServiceMessage (the JSON {"command":"...","data":"..."} the service parses) and
 // prints each ServiceMessageCallback. It waits for the service when it is not up, and connects
-// again when the service went away.
+// again when the service went away or dropped the connection, e.g. for a message over the size
+// limit.
 using System;
 using System.Threading;
 using System.ServiceModel;
@@ -29,14 +30,19 @@ namespace Zalbevan
             string line;
             while ((line = Console.ReadLine()) != null)
             {
-                try
+                // A line the service went away from is sent once more on a new connection.
+                for (int attempt = 0; attempt < 2; attempt++)
                 {
-                    service.ApplicationToServiceMessage(line);
-                }
-                catch (Exception)
-                {
-                    service = Connect();
-                    service.ApplicationToServiceMessage(line);
+                    try
+                    {
+                        service.ApplicationToServiceMessage(line);
+                        break;
+                    }
+                    catch (Exception e)
+                    {
+                        Console.Error.WriteLine("not sent: " + e.Message);
+                        service = Connect();
+                    }
                 }
             }
             // With no more input the stand-in goes on printing until it is stopped.
