@@ -80,13 +80,27 @@ int rename(const char *from, const char *to)
     return real_rename(from_resolved, to_resolved);
 }
 
+#define NEEDS_MODE(flags) (((flags) & O_CREAT) || ((flags) & O_TMPFILE) == O_TMPFILE)
+
 int open(const char *path, int flags, ...)
 {
     REAL(open);
     va_list args;
     va_start(args, flags);
-    mode_t mode = (flags & (O_CREAT | O_TMPFILE)) ? va_arg(args, mode_t) : 0;
+    mode_t mode = NEEDS_MODE(flags) ? va_arg(args, mode_t) : 0;
     va_end(args);
     PATH(path);
     return real_open(path_resolved, flags, mode);
 }
+
+/* The large-file names, which a Mono built with them calls instead. */
+int open64(const char *path, int flags, ...)
+{
+    va_list args;
+    va_start(args, flags);
+    mode_t mode = NEEDS_MODE(flags) ? va_arg(args, mode_t) : 0;
+    va_end(args);
+    return open(path, flags | O_LARGEFILE, mode);
+}
+int stat64(const char *path, struct stat64 *st) { REAL(stat64); PATH(path); return real_stat64(path_resolved, st); }
+int lstat64(const char *path, struct stat64 *st) { REAL(lstat64); PATH(path); return real_lstat64(path_resolved, st); }
