@@ -13,6 +13,18 @@ namespace EvteFen.Tests
             return "{\"command\":\"" + command + "\",\"data\":\"" + data + "\"}";
         }
 
+        /// <summary>
+        /// Sends a command that has no answer, then a Ping, and waits for the Ping's answer: the
+        /// service takes the config app's messages one after another, so the command is done.
+        /// </summary>
+        private static void SendAndWait(Peer app, string command, string data = "")
+        {
+            int a = app.Mark;
+            app.Send(Command(command, data));
+            app.Send(Command("Ping"));
+            app.WaitFor(Command("Ping"), a);
+        }
+
         [Fact]
         public void GetPresetsAndGetExportsAskThePluginAndItsAnswerComesBack()
         {
@@ -45,16 +57,11 @@ namespace EvteFen.Tests
 
                 Assert.True(rig.Press("80 50 00"));
                 p = plugin.WaitFor("{\"method\":\"Preset\",\"value\":\"1mine\"}", p);
-                int a = app.Mark;
-                app.Send(Command("UserID", other));
-                app.Send(Command("Ping"));
-                a = app.WaitFor(Command("Ping"), a);
+                SendAndWait(app, "UserID", other);
                 Assert.True(rig.Press("80 50 00"));
                 p = plugin.WaitFor("{\"method\":\"Preset\",\"value\":\"1theirs\"}", p);
 
-                app.Send(Command("UserID", "not a SID"));
-                app.Send(Command("Ping"));
-                app.WaitFor(Command("Ping"), a);
+                SendAndWait(app, "UserID", "not a SID");
                 Assert.True(rig.Press("80 50 00"));
                 plugin.WaitFor("{\"method\":\"Preset\",\"value\":\"1theirs\"}", p);
             }
@@ -72,10 +79,7 @@ namespace EvteFen.Tests
                 Assert.True(rig.Press("80 51 00"));
                 p = plugin.WaitFor("{\"method\":\"Preset\",\"value\":\"2\"}", p);
 
-                int a = app.Mark;
-                app.Send(Command("RegistryUpdate"));
-                app.Send(Command("Ping"));
-                app.WaitFor(Command("Ping"), a);
+                SendAndWait(app, "RegistryUpdate");
                 Assert.True(rig.Press("80 51 00"));
                 plugin.WaitFor("{\"method\":\"Preset\",\"value\":\"2added\"}", p);
             }
@@ -92,12 +96,8 @@ namespace EvteFen.Tests
                 Assert.True(rig.Press("B0 21 01", "B0 21 01", "B0 21 01"));
                 p = plugin.WaitFor("{\"method\":\"StepUp\",\"property\":\"Exposure\",\"value\":\"2\"}", p);
 
-                rig.SetKey(@"HKEY_USERS\" + Rig.Sid + @"\Software\Zalbevan", "RingBufferSizeDials=4", "EventTimeoutDials=100", "UseHardwareAccelerationDials=1",
-                    "RingBufferSizeScrolls=10", "EventTimeoutScrolls=100", "UseHardwareAccelerationScrolls=1");
-                int a = app.Mark;
-                app.Send(Command("DialControl"));
-                app.Send(Command("Ping"));
-                app.WaitFor(Command("Ping"), a);
+                rig.SetKey(@"HKEY_USERS\" + Rig.Sid + @"\Software\Zalbevan", Rig.DialSettings(ringBufferSizeDials: 4));
+                SendAndWait(app, "DialControl");
                 Thread.Sleep(200);
                 Assert.True(rig.Press("B0 21 01", "B0 21 01", "B0 21 01"));
                 plugin.WaitFor("{\"method\":\"StepUp\",\"property\":\"Exposure\",\"value\":\"5\"}", p);

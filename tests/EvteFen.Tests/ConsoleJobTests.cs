@@ -41,7 +41,7 @@ namespace EvteFen.Tests
         [Fact]
         public void FastTurnsAccelerateAsTheDialSettingsSayAndASlowTurnStartsAgain()
         {
-            using (Rig rig = new Rig(dialSettings: "RingBufferSizeDials=4 EventTimeoutDials=100 UseHardwareAccelerationDials=1 RingBufferSizeScrolls=8 EventTimeoutScrolls=100 UseHardwareAccelerationScrolls=1"))
+            using (Rig rig = new Rig(dialSettings: Rig.DialSettings(ringBufferSizeDials: 4, ringBufferSizeScrolls: 8)))
             {
                 rig.StartLinked(out Peer plugin, out Peer app);
                 int p = plugin.Mark;
@@ -64,7 +64,7 @@ namespace EvteFen.Tests
         [Fact]
         public void WithOnlyDialAccelerationOnEveryOtherColourDialAndKnobEventIsDropped()
         {
-            using (Rig rig = new Rig(dialSettings: "RingBufferSizeDials=10 EventTimeoutDials=100 UseHardwareAccelerationDials=1 RingBufferSizeScrolls=10 EventTimeoutScrolls=100 UseHardwareAccelerationScrolls=0"))
+            using (Rig rig = new Rig(dialSettings: Rig.DialSettings(accelerateScrolls: false)))
             {
                 rig.StartLinked(out Peer plugin, out Peer app);
                 int p = plugin.Mark;
@@ -87,7 +87,7 @@ namespace EvteFen.Tests
         [Fact]
         public void WithOnlyScrollAccelerationOnEveryOtherToneDialEventIsDropped()
         {
-            using (Rig rig = new Rig(dialSettings: "RingBufferSizeDials=10 EventTimeoutDials=100 UseHardwareAccelerationDials=0 RingBufferSizeScrolls=10 EventTimeoutScrolls=100 UseHardwareAccelerationScrolls=1"))
+            using (Rig rig = new Rig(dialSettings: Rig.DialSettings(accelerateDials: false)))
             {
                 rig.StartLinked(out Peer plugin, out Peer app);
                 int p = plugin.Mark;
@@ -105,7 +105,7 @@ namespace EvteFen.Tests
         [Fact]
         public void TheCropDialTurnsSixteenStepsOrOneWithFnAndItsCropStepsCheckTheCropMode()
         {
-            using (Rig rig = new Rig(dialSettings: "RingBufferSizeDials=10 EventTimeoutDials=100 UseHardwareAccelerationDials=0 RingBufferSizeScrolls=10 EventTimeoutScrolls=100 UseHardwareAccelerationScrolls=0"))
+            using (Rig rig = new Rig(dialSettings: Rig.DialSettings(accelerateDials: false, accelerateScrolls: false)))
             {
                 rig.StartLinked(out Peer plugin, out Peer app);
                 int p = plugin.Mark;

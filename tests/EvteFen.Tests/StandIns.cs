@@ -43,8 +43,6 @@ namespace EvteFen.Tests
             iProcess.BeginErrorReadLine();
         }
 
-        public int Id => iProcess.Id;
-
         /// <summary>
         /// How many lines there are so far; WaitFor and Since look only after such a mark.
         /// </summary>
@@ -86,8 +84,6 @@ namespace EvteFen.Tests
 
         public bool WaitForExit(int seconds) => iProcess.WaitForExit(seconds * 1000);
 
-        public int ExitCode => iProcess.ExitCode;
-
         public void Signal(string signal)
         {
             Process.Start("kill", "-" + signal + " " + iProcess.Id).WaitForExit();
@@ -128,12 +124,24 @@ namespace EvteFen.Tests
         public readonly string State = Path.Combine(Path.GetTempPath(), "evtefen-test-" + Guid.NewGuid().ToString("N"));
         private readonly List<Peer> iPeers = new List<Peer>();
 
-        public Rig(bool pluggedIn = true, string dialSettings = "RingBufferSizeDials=10 EventTimeoutDials=100 UseHardwareAccelerationDials=1 RingBufferSizeScrolls=10 EventTimeoutScrolls=100 UseHardwareAccelerationScrolls=1")
+        /// <summary>
+        /// The values of the user's dial settings key, with the timeouts at 100 ms.
+        /// </summary>
+        public static string[] DialSettings(int ringBufferSizeDials = 10, bool accelerateDials = true, int ringBufferSizeScrolls = 10, bool accelerateScrolls = true)
+        {
+            return new[]
+            {
+                "RingBufferSizeDials=" + ringBufferSizeDials, "EventTimeoutDials=100", "UseHardwareAccelerationDials=" + (accelerateDials ? 1 : 0),
+                "RingBufferSizeScrolls=" + ringBufferSizeScrolls, "EventTimeoutScrolls=100", "UseHardwareAccelerationScrolls=" + (accelerateScrolls ? 1 : 0)
+            };
+        }
+
+        public Rig(bool pluggedIn = true, string[] dialSettings = null)
         {
             Directory.CreateDirectory(State);
             File.WriteAllText(Path.Combine(State, "midi-ports"), "Zalbevan\n");
             SetKey(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Authentication\LogonUI", "LastLoggedOnUserSID=" + Sid);
-            SetKey(@"HKEY_USERS\" + Sid + @"\Software\Zalbevan", dialSettings.Split(' '));
+            SetKey(@"HKEY_USERS\" + Sid + @"\Software\Zalbevan", dialSettings ?? DialSettings());
             if (pluggedIn) PlugIn();
         }
 
