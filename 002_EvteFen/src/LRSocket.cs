@@ -60,8 +60,8 @@ namespace EvteFen
         #region Private constants
 
         /// <summary>
-        /// The alive timer fires every 2000 ms; ReleaseSocket(OTHER) can block for up to one such
-        /// interval waiting for it.
+        /// The alive timer fires every 2000 ms; ReleaseSocket can block for up to one such interval
+        /// waiting for it or for a pending connect.
         /// </summary>
         private const int ALIVE_TIMER_INTERVAL = 2000; // 2 sec
 
@@ -150,9 +150,9 @@ namespace EvteFen
         /// 
         private void OnSocketAliveTimerElapsed(Object sender, System.EventArgs e)
         {
-            // This check dereferences iSocket before the null check below, so the order matters
-            // when iSocketConnected is still true.
-            if (!iSocketConnected || (!iSocket.Connected))
+            // A release may have nulled iSocket before it clears iSocketConnected; the null check
+            // below covers that.
+            if (!iSocketConnected || iSocket?.Connected == false)
             {
                 LoupeServiceEventSource.Log.LRSocketAliveTimerElapsedWarning("Alive timer expired but socket already terminated");
                 // Every exit path sets this event because ReleaseSocket(OTHER) blocks on it while
@@ -245,7 +245,10 @@ namespace EvteFen
                         {
                             cancelConnectionDone.Reset();
                             iForceCancelConnection = true; // Will be reset by ConnectCallback because will generate ConnectionRefuted Exception
-                            cancelConnectionDone.WaitOne();  // Wait for signal from ConnectCallback
+                            // With no connect pending nothing signals, so the wait ends after one
+                            // alive-timer interval and the next connect reports its failures again.
+                            if (!cancelConnectionDone.WaitOne(ALIVE_TIMER_INTERVAL))  // Wait for signal from ConnectCallback
+                                iForceCancelConnection = false;
                         }
                         // 1st ReleaseSocket on EvteFen shutdown Iteration
                         if (iSocket != null)
@@ -271,9 +274,10 @@ namespace EvteFen
                             iSocketReleaseOtherCalled = true;
                             // Reset then wait: the next alive-timer tick (within about 2 s) is the
                             // only thing that sets this event, so the release lets an in-flight
-                            // liveness check finish before closing.
+                            // liveness check finish before closing. The timer runs only after the
+                            // peer's first message, so the wait ends after one interval.
                             waitAliveTimerExpiration.Reset();
-                            waitAliveTimerExpiration.WaitOne();   // Wait for Signal released from OnSocketAliveTimerElapsed
+                            waitAliveTimerExpiration.WaitOne(ALIVE_TIMER_INTERVAL);   // Wait for Signal released from OnSocketAliveTimerElapsed
                             iSocketAliveTimer.Stop();
                         }
 
@@ -326,8 +330,8 @@ namespace EvteFen
         }
         
         /// <summary>
-        /// Runs on an I/O thread; blocks until the first full message arrives before starting the
-        /// alive timer, so liveness checks only begin after the peer has sent something.
+        /// Runs on an I/O thread; blocks until the first full message arrives, or the connection
+        /// ends, before starting the alive timer, so liveness checks only begin after that.
         /// </summary>
         private void ConnectCallback(IAsyncResult ar)
         {
@@ -448,10 +452,12 @@ namespace EvteFen
             Socket client = state.workSocket;
             
             // After a release the pending receive completes here; returning without re-arming ends
-            // the receive loop for that socket.
+            // the receive loop for that socket. receiveDone is set on every path so that
+            // ConnectCallback never waits for a message that cannot come.
             if ((!iSocketConnected) || (!client.Connected))
             {
                 LoupeServiceEventSource.Log.LRSocketAlreadyTerminated("ReceiveCallback socket already terminated --> !iSocketConnected / !client.Connected");
+                receiveDone.Set();
                 return;
             }
 
@@ -459,6 +465,14 @@ namespace EvteFen
             try
             {
                 int bytesRead = client.EndReceive(ar);
+
+                // Zero bytes is the peer's orderly close: nothing more comes, and the alive timer
+                // reports the close.
+                if (bytesRead == 0)
+                {
+                    receiveDone.Set();
+                    return;
+                }
 
                 // Available > 0 is taken as "message continues"; a message split across TCP
                 // segments with a gap between them is dispatched as two messages.
@@ -495,6 +509,7 @@ namespace EvteFen
             catch (Exception e)
             {
                 LoupeServiceEventSource.Log.LRSocketLogException("LRSocket::ReceiveCallback()", string.Format("{2}\n\rHRESULT: 0x{0:X}\n\rSTACKTRACE: {1}", e.HResult, e.StackTrace, e.Message));
+                receiveDone.Set();
             }
         }
 

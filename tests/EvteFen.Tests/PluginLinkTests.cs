@@ -53,9 +53,37 @@ namespace EvteFen.Tests
             }
         }
 
+        [Fact]
+        public void TheServiceStopsBeforeThePluginHasSaidAnything()
+        {
+            using (Rig rig = new Rig())
+            using (FakePlugin plugin = new FakePlugin(23515, greeting: null))
+            {
+                Peer service = rig.StartService();
+                plugin.WaitForLine("{\"method\":\"Reset\",\"property\":\"Unknown\"}");
+                service.Signal("TERM");
+                Assert.True(service.WaitForExit(30));
+            }
+        }
+
+        [Fact]
+        public void APluginThatClosesItsConnectionDoesNotKeepTheServiceBusy()
+        {
+            using (Rig rig = new Rig())
+            using (FakePlugin plugin = new FakePlugin(23515, closeAfterGreeting: true))
+            {
+                Peer service = rig.StartService();
+                plugin.WaitForConnections(1);
+                long before = service.CpuTicks;
+                Thread.Sleep(2500);
+                // Clock ticks are hundredths of a second: under one second of the 2.5.
+                Assert.InRange(service.CpuTicks - before, 0, 100);
+            }
+        }
+
         /// <summary>
-        /// A plug-in on a port pair in the test host itself: it greets each connection and keeps
-        /// the lines of the first.
+        /// A plug-in on a port pair in the test host itself: it greets each connection, or says
+        /// nothing, and keeps the lines of the first, or closes it after the greeting.
         /// </summary>
         private sealed class FakePlugin : IDisposable
         {
@@ -63,8 +91,13 @@ namespace EvteFen.Tests
             private readonly List<string> iLines = new List<string>();
             private int iConnections;
 
-            public FakePlugin(int clientPort)
+            private readonly string iGreeting;
+            private readonly bool iCloseAfterGreeting;
+
+            public FakePlugin(int clientPort, string greeting = "{\"method\":\"Connected\"}\n", bool closeAfterGreeting = false)
             {
+                iGreeting = greeting;
+                iCloseAfterGreeting = closeAfterGreeting;
                 foreach (int port in new[] { clientPort, clientPort + 1 })
                 {
                     TcpListener listener = new TcpListener(IPAddress.Loopback, port);
@@ -76,6 +109,16 @@ namespace EvteFen.Tests
             }
 
             public int Connections => iConnections;
+
+            public void WaitForConnections(int connections)
+            {
+                DateTime end = DateTime.Now.AddSeconds(20);
+                while (iConnections < connections)
+                {
+                    if (DateTime.Now > end) throw new TimeoutException(iConnections + " connections");
+                    Thread.Sleep(50);
+                }
+            }
 
             public void WaitForLine(string line)
             {
@@ -101,7 +144,12 @@ namespace EvteFen.Tests
                     TcpClient client = listener.AcceptTcpClient();
                     Interlocked.Increment(ref iConnections);
                     StreamWriter writer = new StreamWriter(client.GetStream()) { AutoFlush = true };
-                    writer.Write("{\"method\":\"Connected\"}\n");
+                    if (iGreeting != null) writer.Write(iGreeting);
+                    if (iCloseAfterGreeting)
+                    {
+                        client.Close();
+                        return;
+                    }
                     StreamReader reader = new StreamReader(client.GetStream());
                     string line;
                     while ((line = reader.ReadLine()) != null)

@@ -84,6 +84,18 @@ namespace EvteFen.Tests
 
         public bool WaitForExit(int seconds) => iProcess.WaitForExit(seconds * 1000);
 
+        /// <summary>
+        /// The processor time the process has used so far, in clock ticks (/proc/PID/stat).
+        /// </summary>
+        public long CpuTicks
+        {
+            get
+            {
+                string[] stat = File.ReadAllText("/proc/" + iProcess.Id + "/stat").Split(')')[1].Split(' ');
+                return long.Parse(stat[12]) + long.Parse(stat[13]);
+            }
+        }
+
         public void Signal(string signal)
         {
             Process.Start("kill", "-" + signal + " " + iProcess.Id).WaitForExit();

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -41,6 +42,31 @@ namespace EvteFen.Tests
                 plugin.WaitFor("client connection closed", p);
                 plugin.WaitFor("server connection closed", p);
                 Assert.False(rig.Press("B0 21 01"));
+            }
+        }
+
+        [Fact]
+        public void AnUnplugWithNoLinkUnderWayHoldsUpNeitherTheNextLinkNorTheStop()
+        {
+            using (Rig rig = new Rig())
+            {
+                // The console is listed but has no MIDI port yet, so the service starts no link.
+                File.WriteAllText(Path.Combine(rig.State, "midi-ports"), "");
+                Peer app = rig.StartConfigApp();
+                Peer service = rig.StartService();
+                app.WaitFor("connected to");
+
+                rig.Unplug();
+                int a = app.WaitFor("ZalbevanDisconnected");
+                File.WriteAllText(Path.Combine(rig.State, "midi-ports"), "Zalbevan\n");
+                rig.PlugIn();
+                app.WaitFor("ZalbevanConnected", a);
+                // The editor comes after the console: the service goes on looking for it.
+                Peer plugin = rig.StartPlugin();
+                plugin.WaitFor("\"method\":\"Reset\"");
+
+                service.Signal("TERM");
+                Assert.True(service.WaitForExit(30));
             }
         }
 
