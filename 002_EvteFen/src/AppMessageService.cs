@@ -63,6 +63,9 @@ namespace EvteFen
         /// </summary>
         public void Start()
         {
+            // Reset here rather than on the host thread, so a Stop that comes before the host has
+            // opened still ends it.
+            ActivelyListening.Reset();
             Thread appMessageServiceHostThread = new Thread(StartHost);
             appMessageServiceHostThread.Start();
         }
@@ -107,9 +110,6 @@ namespace EvteFen
                     LoupeServiceEventSource.Log.NamedPipeHostStarted();
 
                     // Wait until "stop service" signal is accepted
-                    ActivelyListening.Reset();
-                    // Reset before waiting so the wait blocks until Stop sets the event after the
-                    // host has opened.
                     ActivelyListening.WaitOne();
 
                     // Close this service host with all connected clients dropped.
@@ -119,6 +119,9 @@ namespace EvteFen
                 catch (Exception e)
                 {
                     LoupeServiceEventSource.Log.NamedPipeHostStartException(string.Format("{2}\n\rHRESULT: 0x{0:X}\n\rSTACKTRACE: {1}", e.HResult, e.StackTrace, e.Message));
+                    // The failure leaves the host faulted, and the Close that disposing it calls
+                    // would throw again; Abort closes it without throwing.
+                    serviceHost.Abort();
                 }
             }
         }

@@ -133,6 +133,11 @@ namespace System.ServiceModel
             }
         }
 
+        public void Abort()
+        {
+            Close();
+        }
+
         public void Dispose()
         {
             Close();

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Threading;
 using Xunit;
 
@@ -23,6 +24,19 @@ namespace EvteFen.Tests
             app.Send(Command(command, data));
             app.Send(Command("Ping"));
             app.WaitFor(Command("Ping"), a);
+        }
+
+        [Fact]
+        public void AStopRightAfterTheStartStillClosesThePipe()
+        {
+            AppMessageService.Instance.Start();
+            AppMessageService.Instance.Stop();
+            Thread.Sleep(1000);
+            using (Peer app = new Peer(Path.Combine(Rig.Bin, "Zalbevan"), ""))
+            {
+                app.WaitFor("net.pipe://");
+                Assert.StartsWith("waiting for the service", app.Since(0)[0]);
+            }
         }
 
         [Fact]
