@@ -437,8 +437,9 @@ namespace EvteFen
                     else
                     {
                         // A null data value throws on ToString and, through the catch, also gives
-                        // "".
-                        json += "\"" + x.Name + "\":\"" + x.GetValue(this, null).ToString() + "\",";
+                        // "". The serializer quotes the value and escapes quotes and backslashes,
+                        // such as those of a crop-mode reply kept whole.
+                        json += "\"" + x.Name + "\":" + iJsonHandle.Serialize(x.GetValue(this, null).ToString()) + ",";
                     }
                 }
 

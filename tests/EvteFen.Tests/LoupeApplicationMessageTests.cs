@@ -39,6 +39,9 @@ namespace EvteFen.Tests
             Assert.Equal("{\"command\":\"SocketStatusRequest\",\"data\":\"LightroomConnected\"}\n",
                 new LoupeApplicationMessage(EApplicationCommands.RequestLRSocketStatus, EApplicationMessages.LightroomConnected).ToJson());
             Assert.Equal("", new LoupeApplicationMessage(EApplicationCommands.None).ToJson());
+            // A reply kept whole is written with its quotes escaped, so the receiver can read it.
+            Assert.Equal("{\"command\":\"CropModeResponse\",\"data\":\"{\\\"method\\\":\\\"CropModeResponse\\\",\\\"value\\\":\\\"1\\\"}\"}\n",
+                new LoupeApplicationMessage("{\"method\":\"CropModeResponse\",\"value\":\"1\"}").ToJson());
             Assert.Equal("", new LoupeApplicationMessage(EApplicationCommands.Ping, (string)null).ToJson());
         }
 
