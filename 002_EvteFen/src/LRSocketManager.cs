@@ -403,10 +403,10 @@ namespace EvteFen {
 
         private static string getProcessNameByPid(uint pid)
         {
-            // ProcessName has no ".exe", which is why the constant omits it. Throws if the process
-            // has already exited.
-            var name = Process.GetProcessById((int)pid).ProcessName;
-            return name;
+            // ProcessName has no ".exe", which is why the constant omits it. A process that has
+            // already exited has no name.
+            try { return Process.GetProcessById((int)pid).ProcessName; }
+            catch (ArgumentException) { return null; }
         }
 
         /// <summary>

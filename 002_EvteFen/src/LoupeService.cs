@@ -488,6 +488,9 @@ namespace EvteFen
             {
                 LoupeServiceEventSource.Log.StartLoupeMidiError(string.Format("{2}\n\rHRESULT: 0x{0:X}\n\rSTACKTRACE: {1}",
                                               e.HResult, e.StackTrace, e.Message));
+                // A device that opened but did not start is closed, as the next start skips
+                // StopLoupeMidi.
+                iInputDevice?.Dispose();
                 iLoupeMidiConnected = false;
             }
         }
@@ -1107,6 +1110,7 @@ namespace EvteFen
                     // Nested subkeys are read recursively, and each level starts its own
                     // countdowns.
                     updateCustomValuesFromRegistry(rk);
+                    rk.Close();
                 }
             }
         }
@@ -1248,6 +1252,7 @@ namespace EvteFen
                 if (rk != null)
                 {
                     updateCustomValuesFromRegistry(rk);
+                    rk.Close();
                 }
             }
         }
@@ -1273,9 +1278,10 @@ namespace EvteFen
 
             // The 64-bit registry view reads the LogonUI key at its native location, even when the
             // process runs as 32-bit.
-            RegistryKey rkTemp = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+            RegistryKey rkBase = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
 
-            rkTemp = rkTemp.OpenSubKey(subKey, false);
+            RegistryKey rkTemp = rkBase.OpenSubKey(subKey, false);
+            rkBase.Close();
             try
             {
                 if (rkTemp != null)
@@ -1297,6 +1303,10 @@ namespace EvteFen
             catch (Exception e)
             {
                 return retVal;
+            }
+            finally
+            {
+                rkTemp?.Close();
             }
         }
 

@@ -146,7 +146,7 @@ namespace EvteFen
             )]
         public void InGetPropertiesService()
         {
-            if (IsEnabled(EventLevel.Verbose, Keywords.AppMessageManager))
+            if (IsEnabled(EventLevel.Verbose, Keywords.ServiceApplication))
                 WriteEvent(16);
         }
 
@@ -158,7 +158,7 @@ namespace EvteFen
             )]
         public void currentUserChanged(string type)
         {
-            if (IsEnabled(EventLevel.Informational, Keywords.AppMessageManager))
+            if (IsEnabled(EventLevel.Informational, Keywords.ServiceApplication))
                 WriteEvent(17, type);
         }
 
@@ -169,7 +169,7 @@ namespace EvteFen
             )]
         public void currentUserSID(string sid)
         {
-            if (IsEnabled(EventLevel.Verbose, Keywords.AppMessageManager))
+            if (IsEnabled(EventLevel.Verbose, Keywords.ServiceApplication))
                 WriteEvent(18, sid);
         }
 
@@ -423,7 +423,7 @@ namespace EvteFen
             )]
         public void LRSocketManagerMessageReceived(SOCKET_STATUS_MESSAGE message)
         {
-            if (IsEnabled(EventLevel.Informational, Keywords.LRSocketManager))
+            if (IsEnabled(EventLevel.Informational, Keywords.LRSocket))
                 WriteEvent(200, message);
         }
         #endregion

@@ -71,15 +71,16 @@ namespace EvteFen
 			{
 				// A custom path that is not rooted falls back to the default. A missing key or
 				// value throws and the catch also uses the default.
-				string custom = Path.GetFullPath(Microsoft.Win32.Registry.Users.OpenSubKey(REGISTRY_ROOT, false).GetValue(REGISTRY_LOG_PATH).ToString());
-				custom = Path.IsPathRooted(custom) ? custom : defaultLogFN;
+				string custom = Microsoft.Win32.Registry.Users.OpenSubKey(REGISTRY_ROOT, false).GetValue(REGISTRY_LOG_PATH).ToString();
+				custom = Path.IsPathRooted(custom) ? Path.GetFullPath(custom) : defaultLogFN;
 
 				FlatFileLog.LogToFlatFile(listener, custom, null, false);
 			}
 			catch (Exception)
 			{
-				// use default log file
-				FlatFileLog.LogToFlatFile(listener, defaultLogFN, null, false);
+				// use default log file; if it cannot be written either, nothing is logged
+				try { FlatFileLog.LogToFlatFile(listener, defaultLogFN, null, false); }
+				catch (Exception) { }
 			}
 		}
 
