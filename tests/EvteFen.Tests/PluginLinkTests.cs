@@ -57,7 +57,7 @@ namespace EvteFen.Tests
         public void TheServiceStopsBeforeThePluginHasSaidAnything()
         {
             using (Rig rig = new Rig())
-            using (FakePlugin plugin = new FakePlugin(23515, greeting: null))
+            using (FakePlugin plugin = new FakePlugin(23515, greets: false))
             {
                 Peer service = rig.StartService();
                 plugin.WaitForLine("{\"method\":\"Reset\",\"property\":\"Unknown\"}");
@@ -91,12 +91,12 @@ namespace EvteFen.Tests
             private readonly List<string> iLines = new List<string>();
             private int iConnections;
 
-            private readonly string iGreeting;
+            private readonly bool iGreets;
             private readonly bool iCloseAfterGreeting;
 
-            public FakePlugin(int clientPort, string greeting = "{\"method\":\"Connected\"}\n", bool closeAfterGreeting = false)
+            public FakePlugin(int clientPort, bool greets = true, bool closeAfterGreeting = false)
             {
-                iGreeting = greeting;
+                iGreets = greets;
                 iCloseAfterGreeting = closeAfterGreeting;
                 foreach (int port in new[] { clientPort, clientPort + 1 })
                 {
@@ -144,7 +144,7 @@ namespace EvteFen.Tests
                     TcpClient client = listener.AcceptTcpClient();
                     Interlocked.Increment(ref iConnections);
                     StreamWriter writer = new StreamWriter(client.GetStream()) { AutoFlush = true };
-                    if (iGreeting != null) writer.Write(iGreeting);
+                    if (iGreets) writer.Write("{\"method\":\"Connected\"}\n");
                     if (iCloseAfterGreeting)
                     {
                         client.Close();
