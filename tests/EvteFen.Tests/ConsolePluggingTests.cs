@@ -7,7 +7,7 @@ using Xunit;
 
 namespace EvteFen.Tests
 {
-    public class StartHereTests
+    public class ConsolePluggingTests
     {
         [Fact]
         public void PluggingTheConsoleInStartsMidiAndTheLinkAndUnpluggingStopsThem()

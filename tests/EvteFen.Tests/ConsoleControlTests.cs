@@ -9,7 +9,7 @@ namespace EvteFen.Tests
     /// out through theirs. Status bytes: B0 for a dial, 90 for a press, 80 for a release; the
     /// third byte of a dial is 01 up, 7F down, 40 pressed, 41 a crop step.
     /// </summary>
-    public class ConsoleJobTests
+    public class ConsoleControlTests
     {
         private const string FN_DOWN = "90 6E 7F", FN_UP = "80 6E 00";
 
