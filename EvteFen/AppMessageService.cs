@@ -223,8 +223,8 @@ namespace EvteFen
 
         public void sendZalbevanConnectionStatus()
         {
-            var status_message = (iZalbevanConnection ? LoupeApplicationMessage.EApplicationMessages.ZalbevanConnected : LoupeApplicationMessage.EApplicationMessages.ZalbevanDisconnected);
-            sendZalbevanStatusNotification(status_message);
+            var statusMessage = (iZalbevanConnection ? LoupeApplicationMessage.EApplicationMessages.ZalbevanConnected : LoupeApplicationMessage.EApplicationMessages.ZalbevanDisconnected);
+            sendZalbevanStatusNotification(statusMessage);
         }
     }
 }

@@ -31,12 +31,12 @@ namespace EvteFen {
         /// Defaults used when a registry value is missing; after each read they take the value
         /// read, so later reads fall back to the last value seen.
         /// </summary>
-        private int LGK_ringBufferSizeDials = 10;
-        private int LGK_timeoutBetweenEventsDials = 100;
-        private int LGK_useHardwareAccelerationDials;
+        private int LKG_ringBufferSizeDials = 10;
+        private int LKG_timeoutBetweenEventsDials = 100;
+        private int LKG_useHardwareAccelerationDials;
 
-        private int LGK_ringBufferSizeScrolls = 10;
-        private int LGK_timeoutBetweenEventsScrolls = 100;
+        private int LKG_ringBufferSizeScrolls = 10;
+        private int LKG_timeoutBetweenEventsScrolls = 100;
         private int LKG_useHardwareAccelerationScrolls;
 
 
@@ -58,20 +58,20 @@ namespace EvteFen {
             // currentUser is a user's SID or key name under HKEY_USERS, e.g.
             // "S-1-5-21-...\Software\Zalbevan".
             string serviceUser = currentUser + "\\Software\\Zalbevan";
-            RegistryKey rk_sub = Microsoft.Win32.Registry.Users.OpenSubKey(serviceUser, true);
+            RegistryKey rk_sub = Registry.Users.OpenSubKey(serviceUser, true);
             if (rk_sub != null)
             {
-                ringBufferSizeDials = readIntValueFromRegistry (rk_sub, "RingBufferSizeDials", LGK_ringBufferSizeDials);
-                LGK_ringBufferSizeDials = ringBufferSizeDials;
-                timeoutBetweenEventsDials = readIntValueFromRegistry (rk_sub, "EventTimeoutDials", LGK_timeoutBetweenEventsDials);
-                LGK_timeoutBetweenEventsDials = timeoutBetweenEventsDials;
-                useHardwareAccelerationDials = readIntValueFromRegistry (rk_sub, "UseHardwareAccelerationDials", LGK_useHardwareAccelerationDials);
-                LGK_useHardwareAccelerationDials = useHardwareAccelerationDials;
+                ringBufferSizeDials = readIntValueFromRegistry (rk_sub, "RingBufferSizeDials", LKG_ringBufferSizeDials);
+                LKG_ringBufferSizeDials = ringBufferSizeDials;
+                timeoutBetweenEventsDials = readIntValueFromRegistry (rk_sub, "EventTimeoutDials", LKG_timeoutBetweenEventsDials);
+                LKG_timeoutBetweenEventsDials = timeoutBetweenEventsDials;
+                useHardwareAccelerationDials = readIntValueFromRegistry (rk_sub, "UseHardwareAccelerationDials", LKG_useHardwareAccelerationDials);
+                LKG_useHardwareAccelerationDials = useHardwareAccelerationDials;
 
-                ringBufferSizeScrolls = readIntValueFromRegistry (rk_sub, "RingBufferSizeScrolls", LGK_ringBufferSizeScrolls);
-                LGK_ringBufferSizeScrolls = ringBufferSizeScrolls;
-                timeoutBetweenEventsScrolls = readIntValueFromRegistry (rk_sub, "EventTimeoutScrolls", LGK_timeoutBetweenEventsScrolls);
-                LGK_timeoutBetweenEventsScrolls = timeoutBetweenEventsScrolls;
+                ringBufferSizeScrolls = readIntValueFromRegistry (rk_sub, "RingBufferSizeScrolls", LKG_ringBufferSizeScrolls);
+                LKG_ringBufferSizeScrolls = ringBufferSizeScrolls;
+                timeoutBetweenEventsScrolls = readIntValueFromRegistry (rk_sub, "EventTimeoutScrolls", LKG_timeoutBetweenEventsScrolls);
+                LKG_timeoutBetweenEventsScrolls = timeoutBetweenEventsScrolls;
                 useHardwareAccelerationScrolls = readIntValueFromRegistry (rk_sub, "UseHardwareAccelerationScrolls", LKG_useHardwareAccelerationScrolls);
                 LKG_useHardwareAccelerationScrolls = useHardwareAccelerationScrolls;
                 

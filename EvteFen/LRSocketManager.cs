@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Reflection;
+using TellaTra.MidiIO.Definitions;
 
 namespace EvteFen {
     /// <summary>
@@ -267,14 +268,14 @@ namespace EvteFen {
                     FirmwareMessage.Instance.SendPassKey();
                     FirmwareMessage.Instance.SendHue();
                     FirmwareMessage.Instance.ReleaseOutputDevice();
-                    var msg_ = new ZalbevanMessage (
-                        TellaTra.MidiIO.Definitions.ELoupeMethods.Reset,
-                        TellaTra.MidiIO.Definitions.ELoupeButtons.Unknown,
+                    var resetMsg = new ZalbevanMessage (
+                        ELoupeMethods.Reset,
+                        ELoupeButtons.Unknown,
                         false);
 
-                    if (msg_.AllowSend())
+                    if (resetMsg.AllowSend())
                     {
-                        string initializationMsg = msg_.ToJson();
+                        string initializationMsg = resetMsg.ToJson();
                         LoupeServiceEventSource.Log.OnSendLightroomMessage(initializationMsg);
                         Instance.Send(initializationMsg);
                     }

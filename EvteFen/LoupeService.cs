@@ -79,7 +79,7 @@ namespace EvteFen
 
         private Timer LongPressTimer;
 
-        private const int LONG_PRESS_TRESHOLD = 2500;
+        private const int LONG_PRESS_THRESHOLD = 2500;
 
         private ELoupeButtons LongPressButtonStillDown = (ELoupeButtons)SPECIAL_BUTTONS.NONE;
 
@@ -588,7 +588,7 @@ namespace EvteFen
             {
                 // This is a one-shot timer: it fires once after 2500 ms, and Timeout.Infinite
                 // disables any repeat.
-                LongPressTimer = new Timer(LongPressTimerElapsed, tellaTraButton, LONG_PRESS_TRESHOLD, Timeout.Infinite);
+                LongPressTimer = new Timer(LongPressTimerElapsed, tellaTraButton, LONG_PRESS_THRESHOLD, Timeout.Infinite);
             }
             else
               if (msgType == ELoupeMessageType.ButtonUp && LongPressButtonStillDown == tellaTraButton)
@@ -812,8 +812,8 @@ namespace EvteFen
                 // The preset number is the last character of the enum name, taken before "Fn" is
                 // appended. For example, a name ending in "3" with uuid "abc" becomes "3abc".
                 string zalbevanButtonName = tellaTraButton.ToString();
-                StringBuilder iPresetValue = new StringBuilder();
-                iPresetValue.Append(zalbevanButtonName[zalbevanButtonName.Length - 1]);
+                StringBuilder presetValue = new StringBuilder();
+                presetValue.Append(zalbevanButtonName[zalbevanButtonName.Length - 1]);
                 if (isFnKeyPressed)
                 {
                     zalbevanButtonName = zalbevanButtonName + "Fn";
@@ -823,7 +823,7 @@ namespace EvteFen
                 // plain presses can map to different presets.
                 string uuid = getCustomPresetUUID(zalbevanButtonName);
 
-                uuid = iPresetValue + uuid;
+                uuid = presetValue + uuid;
 
                 SendLightroomMessage(new ZalbevanMessage(ELoupeMethods.Preset,
                                                           tellaTraButton, msgType, uuid));
@@ -907,7 +907,7 @@ namespace EvteFen
         private void updateCustomValuesFromRegistry(RegistryKey SubKey)
         {
             RegistryKey rk = Registry.Users; //Start at wrong depth to avoid swtich crash
-            int diameterCountdown = 2;
+            int presetCountdown = 2;
             int c1CustomButtonCountdown = 2;
             int c1CustomButtonCountdownFn = 2;
             int c2CustomButtonCountdown = 3;
@@ -1098,11 +1098,11 @@ namespace EvteFen
                                 // The preset countdown is reset after each preset, so the same
                                 // counter serves every preset subkey. Each preset reuses
                                 // iCustomPreset for its fields.
-                                diameterCountdown--;
-                                if (diameterCountdown == 0)
+                                presetCountdown--;
+                                if (presetCountdown == 0)
                                 {
                                     customPresetDictionary.Add(Name, iCustomPreset);
-                                    diameterCountdown = 2;
+                                    presetCountdown = 2;
                                 }
                                 break;
                         }
@@ -1241,14 +1241,14 @@ namespace EvteFen
             {
                 // Configuration is read from HKEY_USERS under the current user's SID. If the SID
                 // is empty, the path starts at "\Software".
-                string config_md_key = iCurrentUser + @"\Software\Zalbevan\Configuration";
+                string configKeyPath = iCurrentUser + @"\Software\Zalbevan\Configuration";
                 customPresetDictionary.Clear();
                 customButtonC1Dictionary.Clear();
                 customButtonC2Dictionary.Clear();
                 customButtonC3Dictionary.Clear();
                 customButtonExportDictionary.Clear();
                 RegistryKey rk = Registry.Users; //Start at wrong depth to avoid swtich crash
-                rk = rk.OpenSubKey(config_md_key, false);
+                rk = rk.OpenSubKey(configKeyPath, false);
                 if (rk != null)
                 {
                     updateCustomValuesFromRegistry(rk);
@@ -1346,9 +1346,9 @@ namespace EvteFen
                     }
                 }
 
-                NTAccount f = new NTAccount(username);
-                SecurityIdentifier s = (SecurityIdentifier)f.Translate(typeof(SecurityIdentifier));
-                return s.ToString();
+                NTAccount account = new NTAccount(username);
+                SecurityIdentifier sid = (SecurityIdentifier)account.Translate(typeof(SecurityIdentifier));
+                return sid.ToString();
             }
             catch (Exception e)
             {

@@ -43,12 +43,12 @@ namespace EvteFen
 			// A missing or unreadable level gives -1, and then enabling the listener fails and
 			// nothing is logged. A level such as 4 enables Informational and every more severe
 			// level.
-			int levelI = getLogginLevel();
+			int level = getLoggingLevel();
 			// user disabled logging, no need to do anything
 			try
 			{
 				listener = new ObservableEventListener();
-				listener.EnableEvents(LoupeServiceEventSource.Log, (EventLevel)levelI);
+				listener.EnableEvents(LoupeServiceEventSource.Log, (EventLevel)level);
 			}
 			catch (Exception) { return; }
 
@@ -98,7 +98,7 @@ namespace EvteFen
 				listener.Dispose();
 		}
 
-		private int getLogginLevel()
+		private int getLoggingLevel()
 		{
 			try
 			{
@@ -119,9 +119,9 @@ namespace EvteFen
 		{
 			try
 			{
-				int levelI = int.Parse(Microsoft.Win32.Registry.Users.OpenSubKey(REGISTRY_ROOT, false).GetValue(REGISTRY_LOG_LEVEL).ToString());
+				int level = int.Parse(Registry.Users.OpenSubKey(REGISTRY_ROOT, false).GetValue(REGISTRY_LOG_LEVEL).ToString());
 				// Valid levels are 0 (LogAlways) through 5 (Verbose).
-				return levelI >= 0 && levelI <= (int)EventLevel.Verbose;
+				return level >= 0 && level <= (int)EventLevel.Verbose;
 			}
 			catch (Exception)
 			{

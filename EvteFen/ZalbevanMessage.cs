@@ -601,8 +601,8 @@ namespace EvteFen
         /// <summary>
         /// This method takes the entity and creates json from it.  This is what is later parsed on the zalbevanplugin and used as message to lightroom.
         /// </summary>
-        static string prev = null;
-        static string now = "Hue";
+        static string previousChoice = null;
+        static string currentChoice = "Hue";
         List<string> choices = new List<string>
         {
            "Saturation","Hue", "Luminance"
@@ -725,48 +725,49 @@ namespace EvteFen
                         // computed insert. No value is sent.
                         msg = msg.Substring(0, msg.IndexOf(",") + 1);
                         String insert = "Gray";
-                        if (lightroomControlTypes[property] == now) {
-                            // prev starts as null. Gray pressed twice with no colour button before
-                            // it concatenates null, which gives an empty property string.
-                            insert = prev;
+                        if (lightroomControlTypes[property] == currentChoice) {
+                            // previousChoice starts as null. Gray pressed twice with no colour
+                            // button before it concatenates null, which gives an empty property
+                            // string.
+                            insert = previousChoice;
                         }
-                        prev = now;
-                        if (lightroomControlTypes[property] == now) {
-                            now = "Hue";
+                        previousChoice = currentChoice;
+                        if (lightroomControlTypes[property] == currentChoice) {
+                            currentChoice = "Hue";
                         }
                         else {
-                            now = "Gray";
+                            currentChoice = "Gray";
                         }
                         msg += "\"property\":\"" +  insert + "\",";
                     }
                     else if (method == ELoupeMethods.Control && choices.Contains(lightroomControlTypes[property])) {
-                        prev = now;
-                        now = lightroomControlTypes[property];
+                        previousChoice = currentChoice;
+                        currentChoice = lightroomControlTypes[property];
                     }
                     else if (method == ELoupeMethods.Control && (lightroomControlTypes[property] == "Paste" || lightroomControlTypes[property] == "Undo"))
                     {
-                        string exportMode = "";
+                        string mode = "";
 
                         // Fn widens Paste or Undo to "All". Without Fn the value is sent as an
                         // empty string.
                         if (fnKeyPressed == true)
                         {
-                            exportMode = "All";
+                            mode = "All";
 
                         }
-                        msg += "\"value\":\"" + exportMode + "\",";
+                        msg += "\"value\":\"" + mode + "\",";
 
                     }
                     else if(method == ELoupeMethods.Control && (lightroomControlTypes[property] == "Copy"))
                     {
-                        string exportMode = "";
+                        string mode = "";
 
                         if (fnKeyPressed == true)
                         {
-                            exportMode = "virtual";
+                            mode = "virtual";
 
                         }
-                        msg += "\"value\":\"" + exportMode + "\",";
+                        msg += "\"value\":\"" + mode + "\",";
                     }
                     else if (method == ELoupeMethods.CheckCropMode && lightroomControlTypes[property] == "straightenAngle" && fnKeyPressed == true)
                     {
