@@ -86,7 +86,6 @@ namespace EvteFen
         {
             LoupeServiceEventSource.Log.NamedPipeHostStarting();
             Uri baseAddress = new Uri("net.pipe://localhost/EvteFen");
-            string configApplicationAddress = "net.pipe://localhost/Zalbevan/ConfigAppMessage";
 
             // The host is stored in serviceHost so Send can tell whether a host has been created;
             // the using block disposes it when the thread leaves.
@@ -94,14 +93,13 @@ namespace EvteFen
             {
                 // Setup the binding
                 NetNamedPipeBinding binding = new NetNamedPipeBinding();
-                // Buffers allow messages up to 1 MiB (1024 * 1024 = 1048576 bytes), with a 2 MiB
-                // pool (2097152 bytes).
-                binding.MaxBufferPoolSize = 2097152;
-                binding.MaxBufferSize = 1024 * 1024;
-                binding.MaxReceivedMessageSize = 1024 * 1024;
+                // Buffers allow messages up to 1 MiB, with a 2 MiB pool.
+                binding.MaxBufferPoolSize = Constants.MAX_BUFFER_POOL_SIZE;
+                binding.MaxBufferSize = Constants.MAX_BUFFER_SIZE;
+                binding.MaxReceivedMessageSize = Constants.MAX_RECEIVED_MESSAGE_SIZE;
 
                 // Bind the service to the pipe address
-                serviceHost.AddServiceEndpoint(typeof(IZalbevanDuplex), binding, configApplicationAddress);
+                serviceHost.AddServiceEndpoint(typeof(IZalbevanDuplex), binding, Constants.ENDPOINT_ADDRESS);
 
                 try
                 {

@@ -455,7 +455,7 @@ namespace EvteFen
                     if (property == ELoupeButtons.ButtonRotateCrop)
                     {
                         if (fnKeyPressed)
-                            iMultiplierDials = 1;
+                            iMultiplierDials = ROTATE_DEFAULT;
                         else
                             iMultiplierDials = ROTATE_MULTIPLY;
                     }
@@ -481,7 +481,7 @@ namespace EvteFen
 
                         // The previous slot is still zero after a clear, so the first event of a
                         // streak always gets multiplier 1 and only advances the counter.
-                        if (iTimePreviousDials == 0) //true when ring buffer value is default.
+                        if (iTimePreviousDials == EMPTY) //true when ring buffer value is default.
                         {
                             iTotalCounterDials++;
                             iMultiplierDials = 1;
@@ -545,7 +545,7 @@ namespace EvteFen
                         iTimePreviousScrolls = iRingBufferScrolls[index - 1];
                     }
 
-                    if (iTimePreviousScrolls == 0) //true when ring buffer value is default.
+                    if (iTimePreviousScrolls == EMPTY) //true when ring buffer value is default.
                     {
                         iTotalCounterScrolls++;
                         iMultiplierScrolls = 1;
