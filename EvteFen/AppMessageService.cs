@@ -174,7 +174,7 @@ namespace EvteFen
         /// The application that fired this function most recently will be called back in case of a message
         /// </summary>
         /// <param name="callback"></param>
-        public void AddCallback(EvmeLor.IConfigApplicationCallback callback)
+        public void AddCallback(IConfigApplicationCallback callback)
         {
             ConfigAppCallbackCurrent = callback;
         }

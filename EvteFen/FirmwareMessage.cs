@@ -33,7 +33,7 @@ namespace EvteFen {
         public void SendDoubleSpeedReq() {
             // Each array is a three-byte MIDI control-change message: status byte, controller
             // number and value.
-            var evt = new TellaTra.MidiIO.Data.MidiEvent(new byte[] { 177, 64, 5 }, EMidiEventType.Short);
+            var evt = new MidiEvent(new byte[] { 177, 64, 5 }, EMidiEventType.Short);
             try {
                 if (IsLoupeOutputMidiDeviceAvailable()) {
                     iOutputDevice.Send(evt);
@@ -42,7 +42,7 @@ namespace EvteFen {
         }
 
         public void SendNormalSpeedReq() {
-            var evt = new TellaTra.MidiIO.Data.MidiEvent(new byte[] { 177, 64, 6 }, EMidiEventType.Short);
+            var evt = new MidiEvent(new byte[] { 177, 64, 6 }, EMidiEventType.Short);
             try {
                 if (IsLoupeOutputMidiDeviceAvailable()) {
                     iOutputDevice.Send(evt);

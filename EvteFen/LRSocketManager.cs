@@ -206,8 +206,8 @@ namespace EvteFen {
         private void sendPing()
         {
            var appMsg = new ZalbevanMessage(
-                TellaTra.MidiIO.Definitions.ELoupeMethods.None, 
-                TellaTra.MidiIO.Definitions.ELoupeButtons.PingEvent, 
+                ELoupeMethods.None, 
+                ELoupeButtons.PingEvent, 
                 false);
 
             string msg = appMsg.ToJson();
@@ -290,7 +290,7 @@ namespace EvteFen {
         private void OnLightroomMessageReceived(LightroomMessage msg)
         {
             // Incoming bytes are decoded as ASCII; a non-ASCII byte becomes '?'.
-            String data = System.Text.Encoding.ASCII.GetString(msg.AllData);
+            String data = Encoding.ASCII.GetString(msg.AllData);
             if (data == String.Empty) { return; }
 
             try

@@ -408,8 +408,7 @@ namespace EvteFen
         /// </summary>
         protected EApplicationCommands convertStringToCommandType(string cmd)
         {
-            EApplicationCommands value = appControlCommands.FirstOrDefault(x => x.Value == cmd).Key;
-            return value;
+            return appControlCommands.FirstOrDefault(x => x.Value == cmd).Key;
         }
 
         /// <summary>
@@ -451,8 +450,7 @@ namespace EvteFen
             }
             catch (System.Exception)
             {
-                json = "";
-                return json;
+                return "";
             }
         }
 

@@ -454,7 +454,7 @@ namespace EvteFen
                 // The low nibble of a channel message status byte is the MIDI channel (0 to 15),
                 // which indexes this 16-entry table; a false entry drops every channel message on
                 // that channel before it reaches HandleMidiMsg.
-                if (!iChannelListeners[(ev.Status & 0x0F)]) return;
+                if (!iChannelListeners[ev.Status & 0x0F]) return;
             }
             HandleMidiMsg(ev);
         }
@@ -516,7 +516,6 @@ namespace EvteFen
         }
         private void LongPressTimerElapsed(object ButtonObject)
         {
-            ELoupeButtons button = (ELoupeButtons)ButtonObject;
             // The timer fires once and clears the long-press marker.
             if (LongPressTimer != null)
                 LongPressTimer.Dispose();
@@ -537,8 +536,7 @@ namespace EvteFen
             ELoupeButtons tellaTraButton = (ELoupeButtons)ev.AllData[1];
             ELoupeMessageType msgType = (ELoupeMessageType)(ev.Status & 0xF0);
 
-            ELoupeActionType actionType;
-            actionType = (ELoupeActionType)(ev.AllData[2]);
+            ELoupeActionType actionType = (ELoupeActionType)ev.AllData[2];
 
 
 
@@ -1312,7 +1310,6 @@ namespace EvteFen
 
         private bool isWindows7OperatingSystem()
         {
-            bool retVal = false;
             var version = Environment.OSVersion.Version;
 
             // Windows 7 reports version 6.1.
@@ -1321,7 +1318,7 @@ namespace EvteFen
                 return true;
             }
 
-            return retVal;
+            return false;
         }
 
         private string GetSIDFromUsername(string username)

@@ -71,7 +71,7 @@ namespace EvteFen
 			{
 				// A custom path that is not rooted falls back to the default. A missing key or
 				// value throws and the catch also uses the default.
-				string custom = Microsoft.Win32.Registry.Users.OpenSubKey(REGISTRY_ROOT, false).GetValue(REGISTRY_LOG_PATH).ToString();
+				string custom = Registry.Users.OpenSubKey(REGISTRY_ROOT, false).GetValue(REGISTRY_LOG_PATH).ToString();
 				custom = Path.IsPathRooted(custom) ? Path.GetFullPath(custom) : defaultLogFN;
 
 				FlatFileLog.LogToFlatFile(listener, custom, null, false);
@@ -102,7 +102,7 @@ namespace EvteFen
 		{
 			try
 			{
-				return int.Parse(Microsoft.Win32.Registry.Users.OpenSubKey(REGISTRY_ROOT, false).GetValue(REGISTRY_LOG_LEVEL).ToString());
+				return int.Parse(Registry.Users.OpenSubKey(REGISTRY_ROOT, false).GetValue(REGISTRY_LOG_LEVEL).ToString());
 			}
 			catch (Exception)
 			{

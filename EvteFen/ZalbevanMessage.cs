@@ -676,11 +676,8 @@ namespace EvteFen
                         // keeps only "method" and replaces the property with "Selection".
                         if (fnKeyPressed == true)
                         {
-                            // This local hides the property member within the block. The lookups
-                            // above have already used the member.
-                            string property = "Selection";
                             msg = msg.Substring(0, msg.IndexOf(",") + 1);
-                            msg += "\"property\":\"" + property + "\",";
+                            msg += "\"property\":\"Selection\",";
                             msg += "\"value\":\"" + GetRatingValue + "\",";
                         }
                         else
@@ -716,8 +713,7 @@ namespace EvteFen
                     }
                     else if (method == ELoupeMethods.Control && lightroomControlTypes[property] == "Export")
                     {
-                        string exportMode = this.uuid;
-                        msg += "\"value\":\"" + exportMode + "\",";
+                        msg += "\"value\":\"" + uuid + "\",";
                     }
                     else if (method == ELoupeMethods.Control && lightroomControlTypes[property] == "Gray")
                     {
@@ -771,18 +767,14 @@ namespace EvteFen
                     }
                     else if (method == ELoupeMethods.CheckCropMode && lightroomControlTypes[property] == "straightenAngle" && fnKeyPressed == true)
                     {
-                        string exportMode = "ResetCrop";
-                        
-                        msg += "\"value\":\"" + exportMode + "\",";
+                        msg += "\"value\":\"ResetCrop\",";
                     }
                     else if (method == ELoupeMethods.Control && (lightroomControlTypes[property] == "ArrowLeft" || lightroomControlTypes[property] == "ArrowRight"))
                     {
-                        string exportMode = "Select";
-
                         // Without Fn, the arrows send no value pair at all.
                         if (fnKeyPressed == true)
                         {
-                            msg += "\"value\":\"" + exportMode + "\",";
+                            msg += "\"value\":\"Select\",";
                         }
                     }
                     
@@ -804,8 +796,7 @@ namespace EvteFen
             {
                 // Any exception, including a missing dictionary key, produces an empty string.
                 // Callers must treat "" as nothing to send.
-                msg = "";
-                return msg;
+                return "";
             }
 
             
