@@ -598,15 +598,16 @@ namespace EvteFen
             return sendChange;
         }
 
-        /// <summary>
-        /// This method takes the entity and creates json from it.  This is what is later parsed on the zalbevanplugin and used as message to lightroom.
-        /// </summary>
         static string previousChoice = null;
         static string currentChoice = "Hue";
         List<string> choices = new List<string>
         {
            "Saturation","Hue", "Luminance"
         };
+
+        /// <summary>
+        /// This method takes the entity and creates json from it.  This is what is later parsed on the zalbevanplugin and used as message to lightroom.
+        /// </summary>
         public string ToJson()
         {
             string msg = "{";
