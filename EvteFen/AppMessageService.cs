@@ -93,7 +93,6 @@ namespace EvteFen
             {
                 // Setup the binding
                 NetNamedPipeBinding binding = new NetNamedPipeBinding();
-                // Buffers allow messages up to 1 MiB, with a 2 MiB pool.
                 binding.MaxBufferPoolSize = Constants.MAX_BUFFER_POOL_SIZE;
                 binding.MaxBufferSize = Constants.MAX_BUFFER_SIZE;
                 binding.MaxReceivedMessageSize = Constants.MAX_RECEIVED_MESSAGE_SIZE;
